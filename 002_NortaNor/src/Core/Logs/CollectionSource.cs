@@ -1,0 +1,11 @@
+namespace NortaNor.Core.Logs
+{
+    public enum CollectionSource
+    {
+        Program,
+        Fisal,
+        Terminal,
+        CardReader,
+        HotelLock
+    }
+}

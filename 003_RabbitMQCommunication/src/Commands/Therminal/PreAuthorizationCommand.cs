@@ -1,0 +1,16 @@
+using RabbitMQCommunication.DTOs.Terminal;
+
+namespace RabbitMQCommunication.Commands.Therminal
+{
+    public class PreAuthorizationCommand : PreAuthorizationDTO, ICommandObjectDecorator
+    {
+        public PreAuthorizationCommand(string transactionId, decimal amount, int commandId = 0) : base(transactionId, amount)
+        {
+            if (commandId == 0)
+                commandId = new System.Random().Next();
+            CommandId = commandId;
+        }
+
+        public int CommandId { get; set; }
+    }
+}
