@@ -59,4 +59,15 @@ public enum RabbitMQCommandType : byte
     CancelFiscalPrintResult = 41,
     PrintTextArray = 42,
     PrintTextArrayResult = 43,
+    /// <summary>
+    /// Control commands of a position's devices, routed to the parent position's queue.
+    /// </summary>
+    TurnOn = 44,
+    TurnOff = 45,
+    Reset = 46,
+    StopReading = 47,
+    DisableReading = 48,
+    EnableReading = 49,
+    GetTransactions = 50,
+    UpdateConfigurationResult = 51,
 }
