@@ -1,5 +1,11 @@
+using System.Text.Json.Serialization;
+
 namespace ApplicationCommon.InternalApi.Gateway.DTO
 {
+    /// <summary>
+    /// Sent by the gateway by name.
+    /// </summary>
+    [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum GatewwayCredentialValidationResultDTOFaliureReason
     {
         None,
