@@ -3,7 +3,6 @@ using ApplicationCommon.InternalApi.Gateway;
 using ApplicationCommon.InternalApi.HotelOnline;
 using ApplicationCommon.Localization;
 using ApplicationCommon.Translations;
-using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Storage;
 using NortaNor.Core;
 using NortaNor.Core.Configuration;

@@ -1,11 +1,5 @@
-using ApplicationCommon.Logging;
-using ApplicationCommon.Registry;
 using ApplicationCommon.Translations;
-using CommunityToolkit.Maui.Views;
-using AlbeTia;
-using AlbeTia.Razor.Communication;
 using NLog;
-using PayOne.Portalum.Zvt.Services;
 using System.Runtime;
 
 namespace NortaNor
