@@ -1,0 +1,30 @@
+using System.Net;
+using System.Net.Sockets;
+using ServerStandIn;
+
+namespace ApplicationCommon.Tests
+{
+    /// <summary>
+    /// The server stand-in with the data it ships with, started once for all tests.
+    /// </summary>
+    internal static class Servers
+    {
+        private static readonly Lazy<string> _address = new(() => StandInServer.Start());
+
+        internal static string Address => _address.Value;
+        internal static string Gateway => Address + "gateway";
+        internal static string HotelOnline => Address + "hotelonline";
+
+        /// <summary>
+        /// An address where nothing listens.
+        /// </summary>
+        internal static string Silent()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return $"http://127.0.0.1:{port}/gateway";
+        }
+    }
+}
