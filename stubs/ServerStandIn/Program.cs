@@ -17,8 +17,9 @@ namespace ServerStandIn
                     dataFile = args[i + 1];
             }
 
-            Console.WriteLine("Server stand-in at " + StandInServer.Start(port, dataFile) + " with " + Path.GetFullPath(dataFile));
-            Thread.Sleep(Timeout.Infinite);
+            var app = StandInServer.StartApplication(port, dataFile);
+            Console.WriteLine("Server stand-in at " + StandInServer.Address(app) + " with " + Path.GetFullPath(dataFile));
+            app.WaitForShutdown();
         }
     }
 }

@@ -20,6 +20,11 @@ namespace ServerStandIn
         /// </summary>
         public static string Start(int port = 0, string dataFile = null)
         {
+            return Address(StartApplication(port, dataFile));
+        }
+
+        internal static WebApplication StartApplication(int port, string dataFile)
+        {
             dataFile = Path.GetFullPath(dataFile ?? DefaultDataFile);
             var data = JsonSerializer.Deserialize<ServerData>(File.ReadAllText(dataFile));
 
@@ -34,8 +39,12 @@ namespace ServerStandIn
             MapInstallation(app, data, Path.GetDirectoryName(dataFile));
 
             app.StartAsync().GetAwaiter().GetResult();
-            string address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            return address.TrimEnd('/') + "/";
+            return app;
+        }
+
+        internal static string Address(WebApplication app)
+        {
+            return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First().TrimEnd('/') + "/";
         }
 
         private static void MapGateway(WebApplication app, ServerData data)
