@@ -39,6 +39,15 @@ namespace CommonDeviceCommunication.DrukarkaFiskalna
         public string FormaPlatnosci { get; set; } = string.Empty;
         public string Operator { get; set; } = string.Empty;
         public string Wynik { get; set; }
+        /// <summary>
+        /// Zakres raportu okresowego
+        /// </summary>
+        public DateTime DataOd { get; set; }
+        public DateTime DataDo { get; set; }
+        /// <summary>
+        /// Linie wydruku niefiskalnego
+        /// </summary>
+        public List<string> LinijkiNiefiskalne { get; set; } = new List<string>();
         public bool CzyUsunacRozkazZKolejki { get; set; }
 
         [JsonIgnore]
@@ -64,8 +73,23 @@ namespace CommonDeviceCommunication.DrukarkaFiskalna
     /// <summary>
     /// Status paragonu zgłaszany w trakcie wykonywania rozkazu
     /// </summary>
+    /// <summary>
+    /// Wartości są równe wartościom FiscalDocumentStatus o tym samym znaczeniu (aplikacja rzutuje
+    /// jedno na drugie).
+    /// </summary>
     public enum EnumStatusParagonu
     {
+        /// <summary>
+        /// Dokument wysłany do drukarki (SentToPrint)
+        /// </summary>
+        WyslanoDoDruku = 1,
+        /// <summary>
+        /// Rozkaz wykonany poprawnie (Printed)
+        /// </summary>
         WykonaniePoprawne = 2,
+        /// <summary>
+        /// Błąd wykonania rozkazu (PrintError)
+        /// </summary>
+        BladWykonania = 4,
     }
 }
