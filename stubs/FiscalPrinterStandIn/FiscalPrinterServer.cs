@@ -12,7 +12,7 @@ namespace FiscalPrinterStandIn
     /// hex checksum (XOR of the bytes after ESC P up to the checksum, starting from 255). Commands
     /// get no reply. A command the printer rejects (bad checksum, bad parameters, a VAT symbol whose
     /// rate is not set, a line value other than quantity × price, a total other than the sum of the
-    /// lines, a line outside a receipt) sets an error code that the next status query reports once,
+    /// lines, a line outside a receipt, a new receipt while one is open) sets an error code that the next status query reports once,
     /// and drops the open document. An error state set from outside (ErrorState, or "error N" on
     /// the control port) makes it execute nothing and report that code until it is cleared.
     /// Status reply: ESC P 1#X error;fiscal mode;transaction open;last receipt number;last invoice
@@ -236,7 +236,13 @@ namespace FiscalPrinterStandIn
             switch (command)
             {
                 case "$h":
-                    // one parameter: receipt; the invoice header carries line counts and flags
+                    // one parameter: receipt; the invoice header carries line counts and flags. A
+                    // receipt or invoice still open must be ended or cancelled first.
+                    if (_open is { Kind: "PARAGON" or "FAKTURA" })
+                    {
+                        Reject(4);
+                        break;
+                    }
                     _open = p.Length > 1
                         ? new PrintedDocument("FAKTURA") { Header = fields.Where(f => f.Length > 0).ToList() }
                         : new PrintedDocument("PARAGON");
