@@ -110,8 +110,8 @@ namespace HeadlessHost
         public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
 
         // IDeviceInfo: MAUI's own controls ask which platform they run on.
-        public string Model => "Headless";
-        public string Manufacturer => "NortaNor";
+        public string Model => "headless host";
+        public string Manufacturer => string.Empty;
         string IDeviceInfo.Name => Environment.MachineName;
         string IDeviceInfo.VersionString => Environment.OSVersion.VersionString;
         Version IDeviceInfo.Version => Environment.OSVersion.Version;

@@ -211,8 +211,8 @@ namespace HeadlessHost
                         else
                             FollowLinkToNewWindow(words[^1], webView);
                         break;
-                    case "wait":
-                        Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)));
+                    case "wait" when double.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds):
+                        Thread.Sleep(TimeSpan.FromSeconds(seconds));
                         break;
                     case "quit":
                         Close();
@@ -362,14 +362,6 @@ namespace HeadlessHost
         public void FollowLinkToNewWindow(string url, string webView = null)
         {
             _ui.Invoke(() => FindWebView(webView).FollowLinkToNewWindow(url));
-        }
-
-        /// <summary>
-        /// The web view's address, or null when it has not loaded a page.
-        /// </summary>
-        public string AddressOf(WebView webView)
-        {
-            return _ui.Invoke(() => (webView.Handler as HeadlessWebViewHandler)?.Address);
         }
 
         private HeadlessWebViewHandler FindWebView(string target)

@@ -104,7 +104,11 @@ namespace HeadlessHost
 
                     return;
                 case Image image:
-                    Line(depth, $"Image {SourceText(image.Source)}");
+                    if (image.Source != null)
+                    {
+                        Line(depth, $"Image {SourceText(image.Source)}");
+                    }
+
                     return;
                 case ActivityIndicator indicator:
                     if (indicator.IsRunning)

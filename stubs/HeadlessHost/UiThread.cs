@@ -35,9 +35,19 @@ namespace HeadlessHost
 
         public IDispatcher GetForCurrentThread() => IsDispatchRequired ? null : this;
 
+        /// <summary>
+        /// False once the UI thread has stopped.
+        /// </summary>
         public bool Dispatch(Action action)
         {
-            return _queue.TryAdd(action);
+            try
+            {
+                return _queue.TryAdd(action);
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
         }
 
         public bool DispatchDelayed(TimeSpan delay, Action action)
@@ -63,7 +73,7 @@ namespace HeadlessHost
             }
 
             var result = new System.Threading.Tasks.TaskCompletionSource<T>();
-            Dispatch(() =>
+            var dispatched = Dispatch(() =>
             {
                 try
                 {
@@ -74,6 +84,11 @@ namespace HeadlessHost
                     result.SetException(ex);
                 }
             });
+            if (!dispatched)
+            {
+                throw new InvalidOperationException("The UI thread has stopped.");
+            }
+
             return result.Task.GetAwaiter().GetResult();
         }
 

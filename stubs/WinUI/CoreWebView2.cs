@@ -13,10 +13,10 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
 
+#pragma warning disable CS0067 // the headless host loads pages, it does not download them
         public event TypedEventHandler<CoreWebView2, CoreWebView2DownloadStartingEventArgs> DownloadStarting;
+#pragma warning restore CS0067
         public event TypedEventHandler<CoreWebView2, CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
-
-        internal void RaiseDownloadStarting(CoreWebView2DownloadStartingEventArgs args) => DownloadStarting?.Invoke(this, args);
 
         internal void RaiseNewWindowRequested(CoreWebView2NewWindowRequestedEventArgs args) => NewWindowRequested?.Invoke(this, args);
     }
