@@ -258,12 +258,12 @@ namespace CommonDeviceCommunication.DrukarkaFiskalna
 
         /// <summary>
         /// Symbol wczytanej stawki VAT o danym procencie (stawka niezwolniona ma pierwszeństwo
-        /// przed zwolnioną o tym samym procencie); procent, którego nie ma wśród stawek, daje
-        /// wyjątek, bo linijki nie można wydrukować.
+        /// przed zwolnioną o tym samym procencie); 100 oznacza stawkę zwolnioną, jak w drukarce.
+        /// Procent, którego nie ma wśród stawek, daje wyjątek, bo linijki nie można wydrukować.
         /// </summary>
         protected Char StawkaVAT(Decimal Procent)
         {
-            OpisStawkiVAT Opis = StawkiVAT.Where(s => s.VAT_Procent == Procent && !String.IsNullOrEmpty(s.VAT_Symbol))
+            OpisStawkiVAT Opis = StawkiVAT.Where(s => (s.VAT_Procent == Procent || (s.VAT_CzyZwolniona && Procent == 100)) && !String.IsNullOrEmpty(s.VAT_Symbol))
                                           .OrderBy(s => s.VAT_CzyZwolniona)
                                           .FirstOrDefault();
             if (Opis == null)

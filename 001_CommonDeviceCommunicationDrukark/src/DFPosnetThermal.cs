@@ -152,8 +152,8 @@ namespace CommonDeviceCommunication.DrukarkaFiskalna
             }
             catch (Exception bt)
             {
-                KomunikatBledu = bt.Message;
-                ZapiszDoLogu(bt.Message);
+                KomunikatBledu = bt.GetBaseException().Message;
+                ZapiszDoLogu(KomunikatBledu);
                 Rozlacz();
                 return false;
             }

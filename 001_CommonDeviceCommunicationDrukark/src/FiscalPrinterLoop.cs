@@ -56,7 +56,11 @@ namespace CommonDeviceCommunication.DrukarkaFiskalna
 
         private readonly EventHandler<bool> _kopiaWydrukowana;
         private readonly EventHandler _komunikatDrukarki;
-        private DateTime _nastepnySprawdzenieStatusu = DateTime.MinValue;
+        /// <summary>
+        /// Pierwsze sprawdzenie statusu sekundę po starcie, gdy właściciel pętli zdążył już podpiąć
+        /// zdarzenia
+        /// </summary>
+        private DateTime _nastepneSprawdzenieStatusu = DateTime.Now.AddSeconds(1);
 
         public FiscalPrinterLoop(DF drukarka)
         {
@@ -126,7 +130,7 @@ namespace CommonDeviceCommunication.DrukarkaFiskalna
             {
                 Wykonaj(rozkaz);
             }
-            else if (DateTime.Now >= _nastepnySprawdzenieStatusu)
+            else if (DateTime.Now >= _nastepneSprawdzenieStatusu)
             {
                 bool Gotowa;
                 try
@@ -138,7 +142,7 @@ namespace CommonDeviceCommunication.DrukarkaFiskalna
                     _logInfo?.Invoke(this, "Status drukarki: " + bt.Message);
                     Gotowa = false;
                 }
-                _nastepnySprawdzenieStatusu = DateTime.Now + OdstepSprawdzaniaStatusu;
+                _nastepneSprawdzenieStatusu = DateTime.Now + OdstepSprawdzaniaStatusu;
                 _onFiscalPrinterStatusChanged?.Invoke(this, Gotowa);
             }
             else

@@ -13,7 +13,7 @@ namespace CommonDeviceCommunication.Tests
         {
             using var s = new Stanowisko();
             s.Printer.LastReceiptNumber = 41;
-            RozkazDF rozkaz = Stanowisko.Paragon(("Nocleg", 1, 250m, 8), ("Parking", 2, 30m, 23));
+            RozkazDF rozkaz = Stanowisko.Paragon(("Nocleg", 1, 250m, 8), ("Parking", 2, 30m, 23), ("Pranie", 1, 20m, 100));
             int zgloszonyNumer = 0;
             var statusy = new List<EnumStatusParagonu>();
             rozkaz.OnFiscalDocumentNumberChanged += (o, numer) => zgloszonyNumer = numer;
@@ -22,8 +22,9 @@ namespace CommonDeviceCommunication.Tests
             Assert.True(s.Wykonaj(rozkaz));
 
             var paragon = Assert.Single(s.Printer.Documents);
-            Assert.Equal(("PARAGON", 42, 310m), (paragon.Kind, paragon.Number, paragon.Total));
-            Assert.Equal(new[] { ("Nocleg", "B"), ("Parking", "A") }, paragon.Lines.Select(l => (l.Name, l.Vat)));
+            Assert.Equal(("PARAGON", 42, 330m), (paragon.Kind, paragon.Number, paragon.Total));
+            // 100 is the exempt rate
+            Assert.Equal(new[] { ("Nocleg", "B"), ("Parking", "A"), ("Pranie", "E") }, paragon.Lines.Select(l => (l.Name, l.Vat)));
             Assert.Equal((42, 42), (rozkaz.NumerWydrukuFiskalnego, zgloszonyNumer));
             Assert.Equal(new[] { EnumStatusParagonu.WyslanoDoDruku, EnumStatusParagonu.WykonaniePoprawne }, statusy);
         }
