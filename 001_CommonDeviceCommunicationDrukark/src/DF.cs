@@ -100,7 +100,9 @@ namespace CommonDeviceCommunication.DrukarkaFiskalna
         /// <summary>
         /// Wykonuje rozkaz: wynik zostaje w KomunikatBledu, BladWykonaniaRozkazu, numerach rozkazu i
         /// w jego polu Wynik; zdarzenie OnStatusParagonuChanged rozkazu dostaje WyslanoDoDruku przed
-        /// drukiem paragonu lub faktury, a na końcu WykonaniePoprawne albo BladWykonania.
+        /// drukiem paragonu lub faktury, a na końcu WykonaniePoprawne albo BladWykonania. Numery
+        /// wydrukowanego paragonu lub faktury zgłasza zdarzeniami rozkazu FiscalPrinterLoop, po
+        /// rozkazie, dla każdej drukarki.
         /// </summary>
         public virtual Boolean WykonajRozkaz(RozkazDF rozkaz)
         {
