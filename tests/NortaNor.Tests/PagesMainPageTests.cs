@@ -1,0 +1,43 @@
+using NortaNor.Core.WebViewTab;
+using Xunit;
+
+namespace NortaNor.Tests
+{
+    public class PagesMainPageTests
+    {
+        [Fact]
+        public void MainPage_OpensThePortal_TabsFromNewWindows_StatusBarAndItsMenu_Theme()
+        {
+            using var app = PagesSession.Start();
+            app.SignIn();
+            var tabs = app.Service<WebViewTabService>();
+
+            var screen = app.WaitFor("Label \"Fiscal printer: on\"");
+            Assert.Contains($"Web view {app.PortalUrl} (loaded, HTTP 404)", screen);
+
+            screen = app.Do($"newwindow {app.Server}portal/reservations");
+            Assert.Equal(2, tabs.WebViewTabs.Count);
+            Assert.Contains($"Web view {app.Server}portal/reservations", screen);
+            Assert.DoesNotContain($"Web view {app.PortalUrl} ", screen);
+
+            screen = app.Do("click 1");
+            Assert.Contains($"Web view {app.PortalUrl} ", screen);
+            Assert.Same(tabs.WebViewTabs[0], tabs.SelectedWebView());
+
+            screen = app.Do($"click closeWebViewButton{tabs.WebViewTabs[1].Id}");
+            Assert.Single(tabs.WebViewTabs);
+            Assert.DoesNotContain("reservations", screen);
+
+            app.Do("click Restart fiscal printer");
+            screen = app.WaitFor("Label \"Restarting the fiscal printer\"");
+            screen = app.Do("click History");
+            // The history above the status bar lists the message under its time.
+            Assert.Matches($"Label \"{DateTime.Now:yyyy-MM-dd} [0-9:]+ *\"\\n *Label \"Restarting the fiscal printer\"", screen);
+            app.WaitFor("Label \"Fiscal printer: on\"");
+
+            Assert.StartsWith("== MainPage (theme Dark)", app.Do("click Theme"));
+            Assert.StartsWith("== MainPage (theme Light)", app.Do("click Theme"));
+            Assert.Empty(app.Platform.UnhandledExceptions);
+        }
+    }
+}

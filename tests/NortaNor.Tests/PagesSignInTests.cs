@@ -1,0 +1,63 @@
+using Xunit;
+
+namespace NortaNor.Tests
+{
+    public class PagesSignInTests
+    {
+        [Fact]
+        public void SignIn_SwitchesLanguage_ShowsEachRefusal_AndOpensTheMainPage()
+        {
+            using var app = PagesSession.Start();
+
+            var screen = app.WaitFor("Picker");
+            Assert.Contains("of: Deutsch | English | Polski", screen);
+            screen = app.Do("pick 4 English");
+            Assert.Contains("Label \"Sign in to the workstation\"", screen);
+            Assert.Contains("[1] Entry \"\" (E-mail address)", screen);
+            Assert.Contains("[3] Button \"Sign in\"", screen);
+
+            // Empty fields are an unknown e-mail to the server.
+            screen = app.Do("click 3");
+            Assert.Contains("Label \"The reception has not confirmed these sign-in details\"", screen);
+
+            app.Do("type 1 nikt@podlipami.example");
+            app.Do("type 2 " + PagesSession.Password);
+            screen = app.Do("click 3");
+            Assert.Contains("Label \"The reception has not confirmed these sign-in details\"", screen);
+
+            app.Do("type 1 " + PagesSession.Email);
+            app.Do("type 2 Lipa2023!");
+            screen = app.Do("click 3");
+            Assert.Contains("Label \"Incorrect password\"", screen);
+
+            app.Do("type 2 " + PagesSession.Password);
+            app.Do("click 3");
+            app.WaitFor("== MainPage");
+
+            var stored = PagesSession.StoredClientConfiguration();
+            Assert.Equal(("HPL01", "RECEPCJA1", "en"), (stored.ClientToken, stored.PositionToken, stored.CurrentCultureName));
+            Assert.Empty(app.Platform.UnhandledExceptions);
+        }
+
+        [Fact]
+        public void SignIn_WithTheServerDown_SaysSomethingWentWrong_AndStaysOnTheForm()
+        {
+            // The languages are synced once per run, from the server while it answers.
+            using (var first = PagesSession.Start())
+            {
+                first.WaitFor("Picker");
+            }
+
+            using var app = PagesSession.Start(server: "http://127.0.0.1:9/");
+            app.WaitFor("Picker");
+            app.Do("pick 4 English");
+            app.Do("type 1 " + PagesSession.Email);
+            app.Do("type 2 " + PagesSession.Password);
+            var screen = app.Do("click 3");
+
+            Assert.Contains("Label \"Something went wrong\"", app.WaitFor("Something went wrong"));
+            Assert.StartsWith("== LoginPage", screen);
+            Assert.Empty(app.Platform.UnhandledExceptions);
+        }
+    }
+}
