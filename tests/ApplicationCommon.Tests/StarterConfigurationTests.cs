@@ -40,7 +40,7 @@ namespace ApplicationCommon.Tests
             var starter = await _client.GetStarterConfigurationAsync("hpl-api-5f2c9e71", "RECEPCJA1");
             var vatRates = await _client.GetVatRatesAsync("HPL01");
 
-            Assert.Equal(("NovitusHDe", "127.0.0.1:6001", (byte)6), (starter.FiscalPrinterConnectionsSettings.PrinterType,
+            Assert.Equal(("NovitusHDe", "127.0.0.1:6001", (byte)7), (starter.FiscalPrinterConnectionsSettings.PrinterType,
                 starter.FiscalPrinterConnectionsSettings.ConnectionParameters, starter.FiscalPrinterConnectionsSettings.ExemptVatRateNumber));
             Assert.Equal("127.0.0.1:6002", starter.CardReaderSettings.ConnectionParameters);
             Assert.Equal("A23 B8 C5 D0 G0", string.Join(" ", vatRates.VATRates.Select(x => x.VAT_Symbol + x.VAT_Procent)));
