@@ -43,7 +43,7 @@ namespace NortaNor.Core.CardReader
                
                 if(CardReaderLoop.Instance == null)
                 {
-                    var result = new RabbitMQMessage<ResultDTO>(clientToken,positionToken ,RabbitMQCommandType.Read, new ResultDTO(cardReadCommand.CommandId, false, "Czytnik kart nie dziala", null, null)).Serialize();
+                    var result = new RabbitMQMessage<ResultDTO>(clientToken,positionToken ,RabbitMQCommandType.ReadCardResult, new ResultDTO(cardReadCommand.CommandId, false, "Czytnik kart nie dziala", null, null)).Serialize();
                     return result;
                 }
 
@@ -66,7 +66,7 @@ namespace NortaNor.Core.CardReader
                         _cardReaderLogger.Info("karta odczytana | Id : " + cardReadCommand.CommandId + " data : " + ((BaseDTO)cardReadCommand).Data);
                         CardReaderLoop.Instance._onOdebranoCzytnikRS -= Instance_OnReadedByCardReader;
 
-                        return new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.Read, new ResultDTO(cardReadCommand.CommandId, _isSuccess.Value, _errorMessage, null, _data)).Serialize();
+                        return new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.ReadCardResult, new ResultDTO(cardReadCommand.CommandId, _isSuccess.Value, _errorMessage, null, _data)).Serialize();
                     }
                     else
                     {
@@ -79,13 +79,13 @@ namespace NortaNor.Core.CardReader
                         {
                             _cardReaderLogger.Info("Nieudało się odczytać kartę | Id : " + cardReadCommand.CommandId);
                             CardReaderLoop.Instance._onOdebranoCzytnikRS -= Instance_OnReadedByCardReader;
-                            return new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.Read, new ResultDTO(cardReadCommand.CommandId, _isSuccess.Value, _errorMessage, null, _data)).Serialize();
+                            return new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.ReadCardResult, new ResultDTO(cardReadCommand.CommandId, _isSuccess.Value, _errorMessage, null, _data)).Serialize();
                         }
                     }
 
                 }
                 CardReaderLoop.Instance._onOdebranoCzytnikRS -= Instance_OnReadedByCardReader;
-                return new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.Read, new ResultDTO(cardReadCommand.CommandId, _isSuccess.Value, _errorMessage, _data, null)).Serialize();
+                return new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.ReadCardResult, new ResultDTO(cardReadCommand.CommandId, _isSuccess.Value, _errorMessage, _data, null)).Serialize();
 
             }
             catch (Exception ex)
@@ -94,7 +94,7 @@ namespace NortaNor.Core.CardReader
                 CardReaderLoop.Instance._onOdebranoCzytnikRS -= Instance_OnReadedByCardReader;
                 var clientToken = message.Value.ClientToken;
                 var positionToken = message.Value.PositionToken;
-                var result = new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.Read, new ResultDTO(0, false, "Exception", _data, null)).Serialize();
+                var result = new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.ReadCardResult, new ResultDTO(0, false, "Exception", _data, null)).Serialize();
                 return result;
             }
         }

@@ -1,11 +1,6 @@
-using ApplicationCommon.Configuration;
 using ApplicationCommon.InternalApi.HotelOnline;
 using ApplicationCommon.Localization;
 using ApplicationCommon.Translations;
-using FiscalPrinterCommonDevice.Connector;
-using FiscalPrinterCommonDevice.Printer;
-using NortaNor.Core.Enums;
-using NortaNor.Core.FiscalPrinter.OMD;
 using NortaNor.Core.StatusBar;
 using LiteDB;
 using Microsoft.Extensions.Logging;
@@ -14,7 +9,6 @@ using NLog;
 using RabbitMQCommunication.Commands;
 using RabbitMQCommunication.Common;
 using RabbitMQCommunication.DTOs;
-using RabbitMQCommunication.Queues;
 using System;
 using System.Threading.Tasks;
 
@@ -22,7 +16,7 @@ namespace NortaNor.Core.Configuration
 {
     /// <summary>
     /// Handles update-configuration commands that arrive over the message queue and answers each
-    /// one with a serialized ZResult message.
+    /// one with a serialized UpdateConfigurationResult message.
     /// </summary>
     public class ConfigurationService
     {
@@ -42,7 +36,7 @@ namespace NortaNor.Core.Configuration
         }
 
         /// <summary>
-        /// Every path that returns sends a ZResult with the incoming client and position tokens and
+        /// Every path that returns sends an UpdateConfigurationResult with the incoming client and position tokens and
         /// the command's CommandId, so the sender can match the reply to its command.
         /// </summary>
         internal async Task<byte[]> onUpdateConfiguration(RabbitMQMessage<object> message)
@@ -56,7 +50,7 @@ namespace NortaNor.Core.Configuration
                 {
                     string onUpdateMessage = _customStringLocalizer.GetString(Translations.UpdateConfiguration) + " - " + _customStringLocalizer.GetString(Translations.Successout);
                     await _statusBarService.ShowMessageOnStatusBar(onUpdateMessage, true);
-                    return new RabbitMQMessage<ResultDTO>(message.Value.ClientToken, message.Value.PositionToken, RabbitMQCommandType.ZResult, new ResultDTO(command.CommandId, true)).Serialize();
+                    return new RabbitMQMessage<ResultDTO>(message.Value.ClientToken, message.Value.PositionToken, RabbitMQCommandType.UpdateConfigurationResult, new ResultDTO(command.CommandId, true)).Serialize();
                 }
 
                 // When UpdateConfiguration returns false, the status bar shows the
@@ -65,7 +59,7 @@ namespace NortaNor.Core.Configuration
                 string manualMessage = _customStringLocalizer.GetString(Translations.UpdateConfiguration) + " - " + _customStringLocalizer.GetString(Translations.StartingTomororo);
                 await _statusBarService.ShowMessageOnStatusBar(manualMessage, true);
 
-                return new RabbitMQMessage<ResultDTO>(message.Value.ClientToken, message.Value.PositionToken, RabbitMQCommandType.ZResult, new ResultDTO(command.CommandId, false, _customStringLocalizer.GetString(Translations.AnErrorOccurred))).Serialize();
+                return new RabbitMQMessage<ResultDTO>(message.Value.ClientToken, message.Value.PositionToken, RabbitMQCommandType.UpdateConfigurationResult, new ResultDTO(command.CommandId, false, _customStringLocalizer.GetString(Translations.AnErrorOccurred))).Serialize();
 
 
             }
@@ -74,7 +68,7 @@ namespace NortaNor.Core.Configuration
                 // The same localized text goes to the log and into the failure reply.
                 _errorMessage = _customStringLocalizer.GetString(Translations.ErrorCheckingConfiguration);
                 _logger.LogError(ex, "{message}", _errorMessage);
-                return new RabbitMQMessage<ResultDTO>(message.Value.ClientToken, message.Value.PositionToken, RabbitMQCommandType.ZResult, new ResultDTO(command.CommandId, false, _errorMessage)).Serialize();
+                return new RabbitMQMessage<ResultDTO>(message.Value.ClientToken, message.Value.PositionToken, RabbitMQCommandType.UpdateConfigurationResult, new ResultDTO(command.CommandId, false, _errorMessage)).Serialize();
             }
         }
     }

@@ -7,23 +7,18 @@ using NortaNor.Core.Logs;
 using NortaNor.DB;
 using Microsoft.Extensions.Configuration;
 using NLog;
-using CustomLogLevel = ApplicationCommon.Logs.LogLevel;
 using SystemLogLevel = NLog.LogLevel;
-using ApplicationCommon.Logs;
 using static Microsoft.Maui.ApplicationModel.Permissions;
 using Microsoft.Maui.Platform;
 using NortaNor.Core.Localization;
 using ApplicationCommon.InternalApi.HotelOnline;
-using ApplicationCommon.InternalApi.HotelGate;
 using System.Globalization;
 using Microsoft.Maui.Networking;
 using static Microsoft.Maui.ApplicationModel.AppActions;
 using ApplicationCommon.InternalApi.Gateway;
 using System.Collections.Concurrent;
 using Environment = System.Environment;
-using ApplicationCommon.Exceptions;
 using System.Text;
-using CommunityToolkit.Maui.Alerts;
 
 namespace NortaNor.Core.Configuration
 {

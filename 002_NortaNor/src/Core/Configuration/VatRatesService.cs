@@ -1,4 +1,3 @@
-using ApplicationCommon.Configuration;
 using ApplicationCommon.InternalApi.Gateway.DTO;
 using ApplicationCommon.InternalApi.HotelOnline;
 using ApplicationCommon.StarterConfiguration;

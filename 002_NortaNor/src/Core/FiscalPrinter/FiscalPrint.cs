@@ -8,7 +8,6 @@ using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Extensions.Localization;
 using Newtonsoft.Json;
 using NLog;
-using PayOne.Portalum.Zvt;
 using RabbitMQCommunication.Common;
 using RabbitMQCommunication.Commands.FiscalDevice;
 using RabbitMQCommunication.DTOs;
@@ -206,9 +205,9 @@ namespace NortaNor.Core.FiscalPrinter
 
         /// <summary>
         /// Builds the duplicate-print key from the command type, the tokens and the document
-        /// identifiers, with null strings written as empty. Example: type fiscalPrintReceiptResult,
+        /// identifiers, with null strings written as empty. Example: type PrintFiscalResult,
         /// client "c", position "p", id 5, transaction 7, fiscal number "FS1", bill "R1", no
-        /// invoice gives "fiscalPrintReceiptResult|c|p|5|7|FS1|R1|". Changing the order or the
+        /// invoice gives "PrintFiscalResult|c|p|5|7|FS1|R1|". Changing the order or the
         /// format means records saved earlier no longer match, so documents that were already
         /// printed would print again.
         /// </summary>
@@ -299,16 +298,16 @@ namespace NortaNor.Core.FiscalPrinter
 
             try
             {
-                var printedDocument = TryGetPrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintReceiptResult, rozkazDF);
+                var printedDocument = TryGetPrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalResult, rozkazDF);
                 if (printedDocument != null)
-                    return CreateAlreadyPrintedResponse(RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintReceiptResult, rozkazDF, printedDocument);
+                    return CreateAlreadyPrintedResponse(RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalResult, rozkazDF, printedDocument);
 
                 // During shutdown it replies with a failure and never touches the printer, so
                 // nothing new is queued while the loop is being stopped.
                 if (ApplicationShutdown.IsShutdownRequested)
                     return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                                                     _positionToken,
-                                                                                                    RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintReceiptResult,
+                                                                                                    RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalResult,
                                                                                                     new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                                                rozkazDF.FiscalDocumentId,
                                                                                                                                rozkazDF.TransactionId,
@@ -334,7 +333,7 @@ namespace NortaNor.Core.FiscalPrinter
                     _isSuccess = null;
 
                     DateTime startTime = DateTime.Now;
-                    this._enumStatusParagonu = RabbitMQCommunication.DTOs.FiscalDocumentStatus.PrepareToPrintFiscalReceipt;
+                    this._enumStatusParagonu = RabbitMQCommunication.DTOs.FiscalDocumentStatus.SentToPrint;
                     FiscalBiilStatusChanged(null, new FiscalPrinterStatusChangedEventArgs(rozkazDF.NumerRachunku,
                                                                                           rozkazDF.NumerRachunku,
                                                                                           this._enumStatusParagonu,
@@ -372,7 +371,7 @@ namespace NortaNor.Core.FiscalPrinter
                     // Sended status. Only an attempt that was not queued can time out or be
                     // cancelled.
                     WaitForFiscalCommand(startTime,
-                                         () => _isSuccess == false || (_isSuccess == true && _fiscalDocumentNumber != 0 && _enumStatusParagonu == RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalPrintReceiptSended),
+                                         () => _isSuccess == false || (_isSuccess == true && _fiscalDocumentNumber != 0 && _enumStatusParagonu == RabbitMQCommunication.DTOs.FiscalDocumentStatus.Printed),
                                          cancelOnShutdown: !success,
                                          useTimeout: !success);
 
@@ -383,7 +382,7 @@ namespace NortaNor.Core.FiscalPrinter
                     {
                         // A receipt only counts as printed when all three hold: a positive result,
                         // a non-zero number from the printer, and the Sended status.
-                        if (_isSuccess.Value && _fiscalDocumentNumber != 0 && _enumStatusParagonu == RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalPrintReceiptSended)
+                        if (_isSuccess.Value && _fiscalDocumentNumber != 0 && _enumStatusParagonu == RabbitMQCommunication.DTOs.FiscalDocumentStatus.Printed)
                         {
                             // Removes the finished command from the queue before the result is
                             // recorded, so it cannot be matched or retried later.
@@ -399,11 +398,11 @@ namespace NortaNor.Core.FiscalPrinter
                             // Records the print before replying. If recording fails, the reply is
                             // marked as an error even though the receipt was printed, and the
                             // message says so.
-                            if (!SavePrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintReceiptResult, rozkazDF, rozkazDF.TransactionSystemFiscalDocumentNumber, _fiscalDocumentNumber.ToString()))
+                            if (!SavePrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalResult, rozkazDF, rozkazDF.TransactionSystemFiscalDocumentNumber, _fiscalDocumentNumber.ToString()))
                             {
                                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                                                                     _positionToken,
-                                                                                                                    RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintReceiptResult,
+                                                                                                                    RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalResult,
                                                                                                                     new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                                                 rozkazDF.FiscalDocumentId,
                                                                                                                                 rozkazDF.TransactionId,
@@ -414,7 +413,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                             return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                        _positionToken,
-                                                                       RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintReceiptResult,
+                                                                       RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalResult,
                                                                        new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                   rozkazDF.FiscalDocumentId,
                                                                                                   rozkazDF.TransactionId,
@@ -453,7 +452,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                                                     _positionToken,
-                                                                                                    RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintReceiptResult,
+                                                                                                    RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalResult,
                                                                                                     new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                                                rozkazDF.FiscalDocumentId,
                                                                                                                                rozkazDF.TransactionId,
@@ -468,7 +467,7 @@ namespace NortaNor.Core.FiscalPrinter
                 _response = string.IsNullOrEmpty(_response) ? "Błąd ogólny" : _response;
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                                                 _positionToken,
-                                                                                                RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintReceiptResult,
+                                                                                                RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalResult,
                                                                                                 new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                                             rozkazDF.FiscalDocumentId,
                                                                                                                             rozkazDF.TransactionId,
@@ -503,7 +502,7 @@ namespace NortaNor.Core.FiscalPrinter
                 {
                     FiscalBiilStatusChanged(null, new FiscalPrinterStatusChangedEventArgs("0",
                                                                                         rozkazDF.NumerRachunku,
-                                                                                        RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalPrintCopyReceiptSendToPrint,
+                                                                                        RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalDocumentCopyPrinting,
                                                                                         _printIterator));
 
                     _billnumber = rozkazDF.NumerRachunku;
@@ -530,7 +529,7 @@ namespace NortaNor.Core.FiscalPrinter
                         {
                             FiscalBiilStatusChanged(null, new FiscalPrinterStatusChangedEventArgs(rozkazDF.NumerRachunku,
                                                                                                     rozkazDF.NumerRachunku,
-                                                                                                    RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalPrintCopyReceiptPrinted,
+                                                                                                    RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalDocumentCopyPrinted,
                                                                                                     _printIterator,
                                                                                                     false,
                                                                                                     true,
@@ -538,7 +537,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                             return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                                                             _positionToken,
-                                                                                                            RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBillCopyResult,
+                                                                                                            RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalDuplicateResult,
                                                                                                             new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                                                        rozkazDF.FiscalDocumentId,
                                                                                                                                        rozkazDF.TransactionId,
@@ -557,7 +556,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                 FiscalBiilStatusChanged(null, new FiscalPrinterStatusChangedEventArgs("",
                                                         rozkazDF.NumerRachunku,
-                                                        RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalPrintCopyReceiptPrintedFailed,
+                                                        RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalDocumentCopyPrintedError,
                                                         _repeatCount,
                                                         true,
                                                         false,
@@ -567,7 +566,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                                                             _positionToken,
-                                                                                                            RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBillCopyResult,
+                                                                                                            RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalDuplicateResult,
                                                                                                             new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                                                        rozkazDF.FiscalDocumentId,
                                                                                                                                        rozkazDF.TransactionId,
@@ -580,7 +579,7 @@ namespace NortaNor.Core.FiscalPrinter
                 _logger.Error(e);
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                                                 _positionToken,
-                                                                                                RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBillCopyResult,
+                                                                                                RabbitMQCommunication.Common.RabbitMQCommandType.PrintFiscalDuplicateResult,
                                                                                                 new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                                             rozkazDF.FiscalDocumentId,
                                                                                                                             rozkazDF.TransactionId,
@@ -592,7 +591,7 @@ namespace NortaNor.Core.FiscalPrinter
 
         /// <summary>
         /// Prints the document whose number is in NumerFaktury. Both the duplicate key and the
-        /// reply use fiscalPrintInvoice. A positive result is enough for success, and "NULL" is
+        /// reply use PrintBillResult. A positive result is enough for success, and "NULL" is
         /// stored and sent in place of a printer number.
         /// </summary>
         public async Task<byte[]> PrintBill(RabbitMQCommunication.Common.RabbitMQMessage<object> message, NLog.ILogger logger)
@@ -603,9 +602,9 @@ namespace NortaNor.Core.FiscalPrinter
             RozkazDF rozkazDF = JsonConvert.DeserializeObject<RozkazDF>(message.Value.Object.ToString());
             try
             {
-                var printedDocument = TryGetPrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintInvoice, rozkazDF);
+                var printedDocument = TryGetPrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.PrintBillResult, rozkazDF);
                 if (printedDocument != null)
-                    return CreateAlreadyPrintedResponse(RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintInvoice, rozkazDF, printedDocument);
+                    return CreateAlreadyPrintedResponse(RabbitMQCommunication.Common.RabbitMQCommandType.PrintBillResult, rozkazDF, printedDocument);
 
                 _fiscalDocumentNumber = rozkazDF.FiscalDocumentId;
                 _printIterator = 0;
@@ -623,7 +622,7 @@ namespace NortaNor.Core.FiscalPrinter
                     _isSuccess = null;
 
                     var startTime = System.DateTime.Now;
-                    this._enumStatusParagonu = RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalInvoiceStarted;
+                    this._enumStatusParagonu = RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalBillSentToPrint;
 
                     rozkazDF.OnStatusParagonuChanged += RozkazDF_OnFiscalDocumentStatusChanged;
 
@@ -654,14 +653,14 @@ namespace NortaNor.Core.FiscalPrinter
                             // The fifth argument is the error flag, so a successful result passes
                             // the inverse of _isSuccess, which here is false.
                             var result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, "NULL", !_isSuccess.Value, "Succes");
-                            if (!SavePrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintInvoice, rozkazDF, rozkazDF.NumerFaktury, "NULL"))
+                            if (!SavePrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.PrintBillResult, rozkazDF, rozkazDF.NumerFaktury, "NULL"))
                             {
                                 result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, "NULL", true, "Wydrukowano dokument, ale nie zapisano potwierdzenia w LiteDB");
                             }
 
                             return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                        _positionToken,
-                                                                       RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintInvoice,
+                                                                       RabbitMQCommunication.Common.RabbitMQCommandType.PrintBillResult,
                                                                        result).Serialize();
                         }
                     }
@@ -690,7 +689,7 @@ namespace NortaNor.Core.FiscalPrinter
                 var result1 = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, "NULL", !_isSuccess.Value, _response);
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
-                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintInvoice,
+                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.PrintBillResult,
                                                                            result1).Serialize();
             }
             catch (Exception e)
@@ -700,14 +699,14 @@ namespace NortaNor.Core.FiscalPrinter
                 var result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, "NULL", !_isSuccess.Value, _response);
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
-                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintInvoice,
+                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.PrintBillResult,
                                                                            result).Serialize();
             }
         }
 
         /// <summary>
         /// Prints the document whose number is in NumerFaktury. Both the duplicate key and the
-        /// reply use fiscalPrintBill. Success needs a positive result and a non-zero number from
+        /// reply use PrintInvoiceResult. Success needs a positive result and a non-zero number from
         /// OnInvoicePrintNumberChanged, and that number is what gets stored and returned.
         /// </summary>
         public async Task<byte[]> PrintInvoice(RabbitMQCommunication.Common.RabbitMQMessage<object> message, NLog.ILogger logger)
@@ -718,9 +717,9 @@ namespace NortaNor.Core.FiscalPrinter
             RozkazDF rozkazDF = JsonConvert.DeserializeObject<RozkazDF>(message.Value.Object.ToString());
             try
             {
-                var printedDocument = TryGetPrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBill, rozkazDF);
+                var printedDocument = TryGetPrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceResult, rozkazDF);
                 if (printedDocument != null)
-                    return CreateAlreadyPrintedResponse(RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBill, rozkazDF, printedDocument);
+                    return CreateAlreadyPrintedResponse(RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceResult, rozkazDF, printedDocument);
 
                 _fiscalDocumentNumber = rozkazDF.FiscalDocumentId;
                 _printIterator = 0;
@@ -738,7 +737,7 @@ namespace NortaNor.Core.FiscalPrinter
                     _isSuccess = null;
 
                     var startTime = System.DateTime.Now;
-                    this._enumStatusParagonu = RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalInvoiceStarting;
+                    this._enumStatusParagonu = RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalInvoiceSentToPrint;
 
                     // These are added with += and never removed, so a second attempt leaves each
                     // handler subscribed twice. Each call sets the same field to the same value,
@@ -771,14 +770,14 @@ namespace NortaNor.Core.FiscalPrinter
                                 ));
 
                             var result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, _invoicePrintNumber.ToString(), !_isSuccess.Value, "Succes");
-                            if (!SavePrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBill, rozkazDF, rozkazDF.NumerFaktury, _invoicePrintNumber.ToString()))
+                            if (!SavePrintedDocument(RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceResult, rozkazDF, rozkazDF.NumerFaktury, _invoicePrintNumber.ToString()))
                             {
                                 result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, _invoicePrintNumber.ToString(), true, "Wydrukowano dokument, ale nie zapisano potwierdzenia w LiteDB");
                             }
 
                             return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                        _positionToken,
-                                                                       RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBill,
+                                                                       RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceResult,
                                                                        result).Serialize();
                         }
 
@@ -806,7 +805,7 @@ namespace NortaNor.Core.FiscalPrinter
                 var result1 = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, _invoicePrintNumber.ToString(), !_isSuccess.Value, _response);
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
-                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBill,
+                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceResult,
                                                                            result1).Serialize();
             }
             catch (Exception e)
@@ -816,14 +815,14 @@ namespace NortaNor.Core.FiscalPrinter
                 var result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, _invoicePrintNumber.ToString(), !_isSuccess.Value, _response);
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
-                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBill,
+                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceResult,
                                                                            result).Serialize();
             }
         }
 
         /// <summary>
         /// Prints an invoice copy. It has no duplicate check and records nothing. It stops waiting
-        /// on a result, a reported number, or any status change away from FiscalInvoiceStarting,
+        /// on a result, a reported number, or any status change away from FiscalInvoiceSentToPrint,
         /// but only a positive _isSuccess counts as success.
         /// </summary>
         public async Task<byte[]> PrintInvoiceCopy(RabbitMQCommunication.Common.RabbitMQMessage<object> message, NLog.ILogger logger)
@@ -850,7 +849,7 @@ namespace NortaNor.Core.FiscalPrinter
                     _isSuccess = null;
 
                     var startTime = System.DateTime.Now;
-                    this._enumStatusParagonu = RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalInvoiceStarting;
+                    this._enumStatusParagonu = RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalInvoiceSentToPrint;
 
                     rozkazDF.OnStatusParagonuChanged += RozkazDF_OnFiscalDocumentStatusChanged;
                     rozkazDF.OnInvoicePrintNumberChanged += RozkazDF_OnInvoicePrintNumberChanged;
@@ -859,10 +858,10 @@ namespace NortaNor.Core.FiscalPrinter
 
                     await ExecuteCommand(rozkazDF);
 
-                    // The status field was set to FiscalInvoiceStarting just before enqueuing, so
+                    // The status field was set to FiscalInvoiceSentToPrint just before enqueuing, so
                     // any status event from the loop ends the wait, even one that is not a final
                     // result.
-                    WaitForFiscalCommand(startTime, () => _isSuccess.HasValue || _invoicePrintNumber != 0 || this._enumStatusParagonu != RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalInvoiceStarting);
+                    WaitForFiscalCommand(startTime, () => _isSuccess.HasValue || _invoicePrintNumber != 0 || this._enumStatusParagonu != RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalInvoiceSentToPrint);
 
                     if (_isSuccess.HasValue)
                     {
@@ -880,7 +879,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                             return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                        _positionToken,
-                                                                       RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBill,
+                                                                       RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceDuplicateResult,
                                                                        new FiscalPrinterResultDTO(
                                                                                                    rozkazDF.NumerFaktury.ToString(),
                                                                                                    rozkazDF.FiscalDocumentId,
@@ -916,7 +915,7 @@ namespace NortaNor.Core.FiscalPrinter
                 // the printed number.
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
-                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBill,
+                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceDuplicateResult,
                                                                            new FiscalPrinterResultDTO(
                                                                                                         rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                         rozkazDF.NumerWydrukuFaktury,
@@ -931,7 +930,7 @@ namespace NortaNor.Core.FiscalPrinter
                 _response = string.IsNullOrEmpty(_response) ? "Błąd ogólny" : _response;
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
-                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.fiscalPrintBill,
+                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceDuplicateResult,
                                                                            new FiscalPrinterResultDTO(
                                                                                                         rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                         rozkazDF.NumerWydrukuFaktury,
@@ -1012,7 +1011,7 @@ namespace NortaNor.Core.FiscalPrinter
                 await ExecuteCommand(rozkazDF);
 
                 var startTime = System.DateTime.Now;
-                WaitForFiscalCommand(startTime, () => this._enumStatusParagonu == RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalPrintReceiptSended);
+                WaitForFiscalCommand(startTime, () => this._enumStatusParagonu == RabbitMQCommunication.DTOs.FiscalDocumentStatus.Printed);
 
                 if (!_isSuccess.HasValue)
                 {
@@ -1067,12 +1066,12 @@ namespace NortaNor.Core.FiscalPrinter
                 // inversion is done here.
                 var result = new ResultDTO(openMoneyBoxCommand.CommandId,
                                                     _isSuccess,
-                                                    ((RozkazDF)openMoneyBoxCommand).TransactionId.ToString(),
-                                                    this._response);
+                                                    transactionId: ((RozkazDF)openMoneyBoxCommand).TransactionId.ToString(),
+                                                    errorMessag: this._response);
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<ResultDTO>(_clientToken,
                                                                            _positionToken,
-                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.openMoneyBoxResult,
+                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.OpenMoneyBoxResponse,
                                                                            result).Serialize();
             }
             catch (Exception e)
@@ -1081,12 +1080,12 @@ namespace NortaNor.Core.FiscalPrinter
 
                 var result = new ResultDTO(openMoneyBoxCommand.CommandId,
                                                     false,
-                                                    ((RozkazDF)openMoneyBoxCommand).TransactionId.ToString(),
-                                                    this._response);
+                                                    transactionId: ((RozkazDF)openMoneyBoxCommand).TransactionId.ToString(),
+                                                    errorMessag: this._response);
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<ResultDTO>(_clientToken,
                                                                            _positionToken,
-                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.openMoneyBoxResult,
+                                                                           RabbitMQCommunication.Common.RabbitMQCommandType.OpenMoneyBoxResponse,
                                                                            result).Serialize();
             }
             finally
@@ -1133,7 +1132,7 @@ namespace NortaNor.Core.FiscalPrinter
                 var result = new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(
                                                                _clientToken,
                                                                _positionToken,
-                                                               RabbitMQCommunication.Common.RabbitMQCommandType.cancelFiscalPrintCommandResult,
+                                                               RabbitMQCommunication.Common.RabbitMQCommandType.CancelFiscalPrintResult,
                                                                cancelResult);
 
                 return Task.FromResult(result.Serialize());
@@ -1153,7 +1152,7 @@ namespace NortaNor.Core.FiscalPrinter
                 var result = new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(
                                                                _clientToken,
                                                                _positionToken,
-                                                               RabbitMQCommunication.Common.RabbitMQCommandType.cancelFiscalPrintCommandResult,
+                                                               RabbitMQCommunication.Common.RabbitMQCommandType.CancelFiscalPrintResult,
                                                                cancelResult);
 
                 return Task.FromResult(result.Serialize());
@@ -1241,13 +1240,13 @@ namespace NortaNor.Core.FiscalPrinter
         /// </summary>
         public void RozkazDF_OnFiscalDocumentStatusChanged(object sender, CommonDeviceCommunication.DrukarkaFiskalna.EnumStatusParagonu e)
         {
-            this._enumStatusParagonu = e;
+            this._enumStatusParagonu = (RabbitMQCommunication.DTOs.FiscalDocumentStatus)e;
             _fiscalPrinterLogger.Info("On Fiscal Document Status Changed : " + e.ToString());
-            if (this._enumStatusParagonu != RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalPrintReceiptSended)
+            if (this._enumStatusParagonu != RabbitMQCommunication.DTOs.FiscalDocumentStatus.Printed)
             {
                 FiscalBiilStatusChanged?.Invoke(null, new FiscalPrinterStatusChangedEventArgs("",
                                                         _billnumber,
-                                                        e,
+                                                        (RabbitMQCommunication.DTOs.FiscalDocumentStatus)e,
                                                         _printIterator));
             }
         }
@@ -1291,7 +1290,7 @@ namespace NortaNor.Core.FiscalPrinter
             _isFiscalDocumentCopyPrinted = value;
                 FiscalBiilStatusChanged?.Invoke(null, new FiscalPrinterStatusChangedEventArgs("",
                                                                                     _billnumber,
-                                                                                    RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalPrintCopyReceiptPrinted,
+                                                                                    RabbitMQCommunication.DTOs.FiscalDocumentStatus.FiscalDocumentCopyPrinted,
                                                                                     _printIterator,
                                                                                     false,
                                                                                     true,

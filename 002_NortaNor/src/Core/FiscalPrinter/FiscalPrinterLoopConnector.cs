@@ -1,6 +1,5 @@
 using NortaNor.Core;
 using NortaNor.Core.ContextMenu;
-using NortaNor.Core.Enums;
 using NortaNor.Core.StatusBar;
 using LiteDB;
 using Microsoft.Maui.Controls;
@@ -9,11 +8,9 @@ using Newtonsoft.Json;
 using NLog;
 using RabbitMQ.Client;
 using RabbitMQCommunication;
-using RabbitMQCommunication.Actions;
 using RabbitMQCommunication.Commands;
 using RabbitMQCommunication.Common;
 using RabbitMQCommunication.DTOs;
-using RabbitMQCommunication.Serializer;
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.ComTypes;
@@ -28,7 +25,7 @@ namespace NortaNor.Core.FiscalPrinter
     /// </summary>
     public class FiscalPrinterStatusChangedEventArgs
     {
-        public FiscalPrinterStatusChangedEventArgs(string fiscalDocumentNumber, string billNumber, FiscalDocumentStatus fiscalDocumentStatus, int printIterator, bool isError, bool isSucces, bool isWainting)
+        public FiscalPrinterStatusChangedEventArgs(string fiscalDocumentNumber, string billNumber, FiscalDocumentStatus fiscalDocumentStatus, int printIterator, bool isError = false, bool isSucces = false, bool isWainting = false)
         {
             FiscalDocumentNumber = fiscalDocumentNumber;
             // printIterator is zero-based and the stored count is one-based, so iterator 0 gives

@@ -1,4 +1,3 @@
-using ApplicationCommon.Extensions;
 using ApplicationCommon.InternalApi.HotelOnline;
 using Newtonsoft.Json;
 using RabbitMQCommunication.Commands;
@@ -17,6 +16,8 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using System.Drawing;
 using System.Drawing.Printing;
+using SizeF = System.Drawing.SizeF;
+using PointF = System.Drawing.PointF;
 using System.Net;
 using System.Net.Http.Json;
 
@@ -106,7 +107,7 @@ namespace NortaNor.Core.Printer
                     settings.EndPrint += async (s, e) =>
                     {
                         this._printResult = true;
-                        var m = _customStringLocalizer.GetString(Translations.Translations._1551_Strona_X_drukowana, pageIndex.ToString());
+                        var m = _customStringLocalizer.GetString(Translations._1551_Strona_X_drukowana, pageIndex.ToString());
                         await _statusBarService.ShowMessageOnStatusBar(m);
 
                         setToPageXprintedResults(pageIndex, true);
@@ -116,7 +117,7 @@ namespace NortaNor.Core.Printer
                     settings.BeginPrint += async (s, e) =>
                     {
                         this._printResult = false;
-                        var m = _customStringLocalizer.GetString(Translations.Translations._1552_Strona_X_wysłana_do_drukarki, pageIndex.ToString());
+                        var m = _customStringLocalizer.GetString(Translations._1552_Strona_X_wysłana_do_drukarki, pageIndex.ToString());
                         await _statusBarService.ShowMessageOnStatusBar(m);
 
                         Thread.Sleep(1000);
@@ -140,7 +141,7 @@ namespace NortaNor.Core.Printer
                 // Waite until printer don't handle all pages it cause problem with close application and take max 5 seconds
                 await Task.Delay(5000);
 
-                var text = _customStringLocalizer.GetString(Translations.Translations._1553_Zakończyłem_proces_wysyłania_wydruku);
+                var text = _customStringLocalizer.GetString(Translations._1553_Zakończyłem_proces_wysyłania_wydruku);
                 await _statusBarService.ShowMessageOnStatusBar(text);
 
                 return true;
@@ -332,7 +333,7 @@ namespace NortaNor.Core.Printer
                 return new RabbitMQMessage<ResultDTO>(
                     message.Value.ClientToken,
                     message.Value.PositionToken,
-                    RabbitMQCommunication.Common.RabbitMQCommandType.PrintPdfResultFailed,
+                    RabbitMQCommunication.Common.RabbitMQCommandType.PrintPdfResult,
                     new ResultDTO(printPdfCommand.CommandId, _printResult, "Error during printing")
                     ).Serialize();
             }
