@@ -39,5 +39,28 @@ namespace NortaNor.Tests
             Assert.StartsWith("== MainPage (theme Light)", app.Do("click Theme"));
             Assert.Empty(app.Platform.UnhandledExceptions);
         }
+
+        [Fact]
+        public void ClosingTheSelectedTab_SelectsTheTabItWasOpenedFrom_AndTheLastTabStays()
+        {
+            using var app = PagesSession.Start();
+            app.SignIn();
+            var tabs = app.Service<WebViewTabService>();
+            app.Do($"newwindow {app.Server}portal/a");
+            app.Do($"newwindow {app.Server}portal/b");
+            var (portal, a, b) = (tabs.WebViewTabs[0], tabs.WebViewTabs[1], tabs.WebViewTabs[2]);
+
+            app.Do($"click webWievTab{portal.Id}");
+            app.Do($"click webWievTab{a.Id}");
+            app.Do($"click closeWebViewButton{a.Id}");
+            Assert.Same(portal, tabs.SelectedWebView());
+
+            app.Do($"click closeWebViewButton{b.Id}");
+            app.Platform.Invoke(() => tabs.CloseTab(portal.Id));
+            var screen = app.Do("show");
+            Assert.Equal(portal, Assert.Single(tabs.WebViewTabs));
+            Assert.Contains($"Web view {app.PortalUrl} ", screen);
+            Assert.DoesNotContain("U+F00D", screen);
+        }
     }
 }
