@@ -37,9 +37,13 @@ if ! port_open 5672; then
     broker_started=1
 fi
 
-dotnet build stubs/HeadlessHost/HeadlessHost.csproj -v q -nologo
+build() {
+    dotnet build "$1" -v q -nologo >"$logs/build.log" 2>&1 || { cat "$logs/build.log" >&2; exit 1; }
+}
+
+build stubs/HeadlessHost/HeadlessHost.csproj
 for standin in ServerStandIn FiscalPrinterStandIn CardReaderStandIn; do
-    dotnet build "stubs/$standin/$standin.csproj" -v q -nologo
+    build "stubs/$standin/$standin.csproj"
     dotnet "stubs/$standin/bin/Debug/net10.0/$standin.dll" >"$logs/$standin.log" 2>&1 &
     pids+=($!)
 done
