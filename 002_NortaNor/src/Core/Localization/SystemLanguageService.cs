@@ -49,7 +49,7 @@ namespace NortaNor.Core.Localization
                     // not move.
                     LanguagesTranslationsStore.SetLanguages(languages);
 
-                    translationsLiteDBOps.CreateMany(languages);
+                    translationsLiteDBOps.CreateMany(LanguagesTranslationsStore.Languages.Values.ToList());
 
                     lastTimeStampTranslationsLanguages = lastTimeStamp;
 
