@@ -33,6 +33,7 @@ namespace HeadlessHost
         private readonly List<Exception> _unhandledExceptions = new List<Exception>();
         private readonly List<string> _alerts = new List<string>();
         private IMauiContext _windowContext;
+        private UiTicker _ticker;
         private AlertArguments _pendingAlert;
         private Entry _focusedEntry;
         private List<object> _targets = new List<object>();
@@ -84,7 +85,8 @@ namespace HeadlessHost
             _essentials.Install();
             MauiApp = createMauiApp();
 
-            var animationManager = new AnimationManager(new UiTicker(_ui));
+            _ticker = new UiTicker(_ui);
+            var animationManager = new AnimationManager(_ticker);
             Application = (Application)MauiApp.Services.GetRequiredService<IApplication>();
             Application.Handler = new HeadlessHandler(new MauiContext(new HostServices(MauiApp.Services, animationManager, null)), new object(), OnApplicationCommand);
 
@@ -437,8 +439,8 @@ namespace HeadlessHost
         }
 
         /// <summary>
-        /// Waits until the UI thread has had nothing to do for half a second (at most three
-        /// seconds), so that what a command set off has been shown.
+        /// Waits until the UI thread has had nothing to do and no animation has run for half a
+        /// second (at most three seconds), so that what a command set off has been shown.
         /// </summary>
         public void WaitForIdle()
         {
@@ -447,7 +449,7 @@ namespace HeadlessHost
             while (DateTime.UtcNow < end && DateTime.UtcNow - idleSince < TimeSpan.FromMilliseconds(500))
             {
                 Thread.Sleep(50);
-                if (!_ui.IsIdle)
+                if (!_ui.IsIdle || _ticker?.IsRunning == true)
                 {
                     idleSince = DateTime.UtcNow;
                 }
