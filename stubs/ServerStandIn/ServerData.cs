@@ -12,6 +12,10 @@ namespace ServerStandIn
         public List<JsonElement> TranslatedTexts { get; set; } = new();
         public Dictionary<string, string> ReportSchemes { get; set; } = new();
         public InstallationPackage Installation { get; set; } = new();
+        /// <summary>
+        /// The hotel portal's page, served for every address under /portal/.
+        /// </summary>
+        public string Portal { get; set; }
 
         public class Client
         {

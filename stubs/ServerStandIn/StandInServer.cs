@@ -36,6 +36,7 @@ namespace ServerStandIn
             MapGateway(app, data);
             MapHotelOnline(app, data);
             MapIxtaTra(app, data);
+            app.MapGet("/portal/{**page}", () => Results.Content(data.Portal, "text/html"));
             MapInstallation(app, data, Path.GetDirectoryName(dataFile));
 
             app.StartAsync().GetAwaiter().GetResult();
