@@ -168,7 +168,7 @@ namespace NortaNor.Tests
         {
             using var backOffice = _session.NewBackOffice();
             using var channel = _session.NewChannel();
-            channel.QueueDeclare(backOffice.ReplyQueue, false, false, true, null);
+            channel.QueueDeclare(backOffice.ReplyQueue, false, true, true, null);
             var receipts = Enumerable.Range(0, 3).Select(i => new PrintFiscalDocumentCommand(EnumRodzajOperacji.Paragon)
             {
                 FiscalDocumentId = 90000 + i + Random.Shared.Next(1000) * 10,
