@@ -13,7 +13,7 @@ namespace NortaNor.Tests
             var tabs = app.Service<WebViewTabService>();
 
             var screen = app.WaitFor("Label \"Fiscal printer: on\"");
-            Assert.Contains($"Web view {app.PortalUrl} (loaded, HTTP 404)", screen);
+            Assert.Contains($"Web view {app.PortalUrl} (loaded, HTTP 200, title \"Hotel portal\")", screen);
 
             screen = app.Do($"newwindow {app.Server}portal/reservations");
             Assert.Equal(2, tabs.WebViewTabs.Count);
