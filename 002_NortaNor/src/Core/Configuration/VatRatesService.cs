@@ -132,7 +132,7 @@ namespace NortaNor.Core.Configuration
 
         internal async Task<bool> IsVatRatesWillBeChangedTomorow()
         {
-            if (_isTomoroVatsWillChange.Key.Date != DateTime.Now.Date || !_isTomoroVatsWillChange.Value.HasValue ) {
+            if (_isTomoroVatsWillChange.Key.Date != DateTime.Now.Date.AddDays(1) || !_isTomoroVatsWillChange.Value.HasValue ) {
                 // If the request fails, the left operand is true, so this returns true without
                 // reading the nullable value.
                 return !await sendIsVatAboutToChangeTomorowReuest() || _isTomoroVatsWillChange.Value.Value;
