@@ -1,3 +1,4 @@
+// Stands in for the card reader device that CardReaderLoop reads (see the class comment below).
 using System.Net;
 using System.Net.Sockets;
 

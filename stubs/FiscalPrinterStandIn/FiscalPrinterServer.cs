@@ -1,3 +1,4 @@
+// Stands in for the fiscal printer that DrukarkaNovitusHDe drives (see the class comment below).
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;

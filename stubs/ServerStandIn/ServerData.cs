@@ -1,3 +1,4 @@
+// Part of the stand-in for the sign-in service and the maker's servers: the data it answers from.
 using System.Text.Json;
 
 namespace ServerStandIn
