@@ -17,18 +17,18 @@ namespace NortaNor.Tests
             Assert.Contains("[3] Button \"Sign in\"", screen);
 
             // Empty fields are an unknown e-mail to the server.
-            screen = app.Do("click 3");
-            Assert.Contains("Label \"The reception has not confirmed these sign-in details\"", screen);
+            app.Do("click 3");
+            app.WaitFor("Label \"The reception has not confirmed these sign-in details\"");
 
             app.Do("type 1 nikt@podlipami.example");
             app.Do("type 2 " + PagesSession.Password);
-            screen = app.Do("click 3");
-            Assert.Contains("Label \"The reception has not confirmed these sign-in details\"", screen);
+            app.Do("click 3");
+            app.WaitFor("Label \"The reception has not confirmed these sign-in details\"");
 
             app.Do("type 1 " + PagesSession.Email);
             app.Do("type 2 Lipa2023!");
-            screen = app.Do("click 3");
-            Assert.Contains("Label \"Incorrect password\"", screen);
+            app.Do("click 3");
+            app.WaitFor("Label \"Incorrect password\"");
 
             app.Do("type 2 " + PagesSession.Password);
             app.Do("click 3");
