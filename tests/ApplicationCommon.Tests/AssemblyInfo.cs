@@ -1,2 +1,2 @@
-// The translations store and the client configuration's file are statics, so the tests run one at a time.
+// The client configuration's file and the update server's address are statics, so the tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]

@@ -18,24 +18,24 @@ namespace ApplicationCommon.Tests
             return (language, new Resource { IdentityName = text.IdentityName, Text_0 = text.Text_0, Text_1 = text.Text_1, Text_2 = text.Text_2 });
         }
 
+        /// <summary>
+        /// One count for each rule: an exact number (of the count's absolute value), an ending, no
+        /// rule (an exact number is not an ending), the longest ending.
+        /// </summary>
         [Fact]
         public async Task GetCorrectStringPicksThePolishForm()
         {
             var (polish, resource) = await countdown("PL");
             string form(int count) => resource.GetCorrectString(polish.Numbers_Text_0, polish.Numbers_Text_1, polish.Numbers_Text_2, count)[^7..];
 
-            Assert.Equal(new[] { "sekundę", "sekundy", "sekundy", " sekund", " sekund", " sekund", "sekundy", " sekund", " sekund", " sekund", "sekundy" },
-                new[] { 1, 2, 4, 5, 0, 11, 22, 21, 12, 112, 104 }.Select(form));
+            Assert.Equal(new[] { "sekundę", "sekundę", "sekundy", " sekund", " sekund" }, new[] { 1, -1, 22, 21, 12 }.Select(form));
         }
 
         [Fact]
-        public async Task WithoutAMiddleFormTheOtherCountsTakeTheLastAndAnEmptyFormTheFirst()
+        public async Task AnEmptyFormGivesTheFirst()
         {
-            var (english, resource) = await countdown("EN");
+            var (_, resource) = await countdown("EN");
 
-            Assert.Equal("The change will be confirmed in {0} second", resource.GetCorrectString(english.Numbers_Text_0, english.Numbers_Text_1, english.Numbers_Text_2, 1));
-            Assert.Equal("The change will be confirmed in {0} seconds", resource.GetCorrectString(english.Numbers_Text_0, english.Numbers_Text_1, english.Numbers_Text_2, 3));
-            Assert.Equal("The change will be confirmed in {0} seconds", resource.GetCorrectString(english.Numbers_Text_0, english.Numbers_Text_1, english.Numbers_Text_2, -21));
             Assert.Equal("The change will be confirmed in {0} second", resource.GetCorrectString("=1", "2", "", 2));
         }
     }

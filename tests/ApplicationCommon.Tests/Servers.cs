@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ServerStandIn;
 
 namespace ApplicationCommon.Tests
@@ -14,17 +12,5 @@ namespace ApplicationCommon.Tests
         internal static string Address => _address.Value;
         internal static string Gateway => Address + "gateway";
         internal static string HotelOnline => Address + "hotelonline";
-
-        /// <summary>
-        /// An address where nothing listens.
-        /// </summary>
-        internal static string Silent()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return $"http://127.0.0.1:{port}/gateway";
-        }
     }
 }

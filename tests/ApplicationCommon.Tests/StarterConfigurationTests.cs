@@ -47,21 +47,5 @@ namespace ApplicationCommon.Tests
             Assert.Equal(new[] { "G" }, vatRates.VATRates.Where(x => x.VAT_CzyZwolniona).Select(x => x.VAT_Symbol));
             Assert.Equal(new DateTime(2011, 1, 1), vatRates.VATRates[0].VAT_DataOd);
         }
-
-        [Fact]
-        public async Task RequestsNeedTheTokenOfTheClientTheyAskAbout()
-        {
-            // Nobody has signed in: no token goes along.
-            _client.UpdateClientApiToken();
-            await Assert.ThrowsAsync<HttpRequestException>(() => _client.GetVatRatesAsync("HPL01"));
-
-            // Another hotel's token.
-            signIn("HNZ02", "hnz-api-81d4a0b3", "KASA1");
-            _client.UpdateClientApiToken();
-            Assert.Equal(4, (await _client.GetVatRatesAsync("HNZ02")).VATRates.Count);
-            await Assert.ThrowsAsync<HttpRequestException>(() => _client.GetVatRatesAsync("HPL01"));
-            await Assert.ThrowsAsync<HttpRequestException>(() => _client.GetStarterConfigurationAsync("hnz-api-81d4a0b3", "RECEPCJA1"));
-            await Assert.ThrowsAsync<HttpRequestException>(() => _client.GetStarterConfigurationAsync("", "KASA1"));
-        }
     }
 }

@@ -113,10 +113,11 @@ namespace CommonDeviceCommunication.Tests
 
             Assert.True(statusy.TryTake(out bool gotowa, 5000) && gotowa);
             s.Printer.ErrorState = 5;
-            while (statusy.TryTake(out gotowa, 5000) && gotowa)
+            do
             {
+                Assert.True(statusy.TryTake(out gotowa, 5000));
             }
-            Assert.False(gotowa);
+            while (gotowa);
             Assert.Equal(5, s.Drukarka.BladWykonaniaRozkazu);
 
             s.Petla._Stop = true;

@@ -53,10 +53,9 @@ namespace NortaNor.Tests
             app.Do("pick 4 English");
             app.Do("type 1 " + PagesSession.Email);
             app.Do("type 2 " + PagesSession.Password);
-            var screen = app.Do("click 3");
+            app.Do("click 3");
 
-            Assert.Contains("Label \"Something went wrong\"", app.WaitFor("Something went wrong"));
-            Assert.StartsWith("== LoginPage", screen);
+            Assert.StartsWith("== LoginPage", app.WaitFor("Label \"Something went wrong\""));
             Assert.Empty(app.Platform.UnhandledExceptions);
         }
     }

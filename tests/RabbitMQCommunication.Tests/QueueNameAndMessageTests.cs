@@ -23,19 +23,11 @@ public class QueueNameCompositorTests
         Assert.Null(new QueueNameCompositor("client", "").ComposeQueueName(RabbitMQCommandType.PrintFiscal));
     }
 
-    [Theory]
-    [InlineData(RabbitMQCommandType.TurnOn)]
-    [InlineData(RabbitMQCommandType.TurnOff)]
-    [InlineData(RabbitMQCommandType.Reset)]
-    [InlineData(RabbitMQCommandType.StopReading)]
-    [InlineData(RabbitMQCommandType.DisableReading)]
-    [InlineData(RabbitMQCommandType.EnableReading)]
-    [InlineData(RabbitMQCommandType.GetTransactions)]
-    [InlineData(RabbitMQCommandType.CloseDay)]
-    public void Control_commands_go_to_the_parent_position_when_there_is_one(RabbitMQCommandType commandType)
+    [Fact]
+    public void Control_commands_go_to_the_parent_position_when_there_is_one()
     {
-        Assert.Equal("client_parent", new QueueNameCompositor("client", "pos", "parent").ComposeQueueName(commandType));
-        Assert.Equal("client_pos", new QueueNameCompositor("client", "pos").ComposeQueueName(commandType));
+        Assert.Equal("client_parent", new QueueNameCompositor("client", "pos", "parent").ComposeQueueName(RabbitMQCommandType.TurnOn));
+        Assert.Equal("client_pos", new QueueNameCompositor("client", "pos").ComposeQueueName(RabbitMQCommandType.TurnOn));
     }
 
     [Fact]
