@@ -44,7 +44,10 @@ build() {
 build stubs/HeadlessHost/HeadlessHost.csproj
 for standin in ServerStandIn FiscalPrinterStandIn CardReaderStandIn; do
     build "stubs/$standin/$standin.csproj"
-    dotnet "stubs/$standin/bin/Debug/net10.0/$standin.dll" >"$logs/$standin.log" 2>&1 &
+    args=()
+    # The server stand-in reads its data file for each request, so a change to it is served at once.
+    [ "$standin" = ServerStandIn ] && args=(--data stubs/ServerStandIn/data/servers.json)
+    dotnet "stubs/$standin/bin/Debug/net10.0/$standin.dll" "${args[@]}" >"$logs/$standin.log" 2>&1 &
     pids+=($!)
 done
 

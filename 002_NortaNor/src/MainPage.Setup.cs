@@ -29,6 +29,8 @@ namespace NortaNor
         private readonly StatusBarService _statusBarService;
         private readonly ContextMenuService _contextMenuService;
         private readonly WebViewTabService _webViewTabService;
+        private readonly ISynchronizationService _synchronizationService;
+        private readonly IDispatcherTimer _synchronizationTimer;
 
         public MainPage(IConfiguration configuration, RabbitMQService rabbitMQService, MainDeviceLoopManager mainDeviceLoopManager, FiscalPrint fiscalPrint,
             ILogger logger, IFileSaver fileSaver, ICustomStringLocalizer customStringLocalizer, ITranslationScopedService translationScopedService,
@@ -44,6 +46,7 @@ namespace NortaNor
             _statusBarService = statusBarService;
             _contextMenuService = contextMenuService;
             _webViewTabService = webViewTabService;
+            _synchronizationService = synchronizationService;
 
             InitializeComponent();
             NavigationPage.SetHasNavigationBar(this, false);
@@ -63,6 +66,39 @@ namespace NortaNor
             if (startDevices)
             {
                 StartDevicesAndQueue();
+            }
+
+            _synchronizationTimer = Dispatcher.CreateTimer();
+            _synchronizationTimer.Interval = TimeSpan.FromMinutes(1);
+            _synchronizationTimer.Tick += (sender, e) => SynchronizeTranslations();
+        }
+
+        /// <summary>
+        /// While the page is shown it asks for a translation synchronization, at once and then every
+        /// minute; the service itself starts a download at most once in 20 minutes.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            SynchronizeTranslations();
+            _synchronizationTimer.Start();
+        }
+
+        protected override void OnDisappearing()
+        {
+            _synchronizationTimer.Stop();
+            base.OnDisappearing();
+        }
+
+        private async void SynchronizeTranslations()
+        {
+            try
+            {
+                await _synchronizationService.Synchronize();
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
             }
         }
 
@@ -106,7 +142,7 @@ namespace NortaNor
 
         private void ShowFiscalPrinterStatus(bool? isActive)
         {
-            FiscalPrinterStatusLabel.Text = "Fiscal printer: " + (isActive == null ? "-" : isActive.Value ? "on" : "off");
+            FiscalPrinterStatusLabel.Text = "Drukarka fiskalna: " + (isActive == null ? "-" : isActive.Value ? "włączona" : "wyłączona");
             FiscalPrinterStatusLabel.TextColor = isActive == null ? Colors.Gray : isActive.Value ? Colors.Green : Colors.Red;
         }
 

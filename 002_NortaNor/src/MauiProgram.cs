@@ -37,7 +37,7 @@ namespace NortaNor
 
         /// <summary>
         /// The web view's cookies, sent along when a document is fetched outside the web view.
-        /// Empty until the platform's web view hands its cookies over.
+        /// The tabs keep those of each page they load here.
         /// </summary>
         public static List<CoreWebView2Cookie> WindowsCookies { get; } = new List<CoreWebView2Cookie>();
 

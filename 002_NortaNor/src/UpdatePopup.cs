@@ -21,7 +21,7 @@ namespace NortaNor
             _showLoader = showLoader;
             _hideLoader = hideLoader;
 
-            var downloadButton = new Button { Text = "Download" };
+            var downloadButton = new Button { Text = "Pobierz" };
             downloadButton.Clicked += OnDownloadClicked;
             var cancelButton = new Button { Text = customStringLocalizer.GetString(ApplicationCommon.Translations.Translations._354_Anuluj) };
             cancelButton.Clicked += async (s, e) => await _navigation.PopModalAsync();
@@ -36,8 +36,8 @@ namespace NortaNor
                 BackgroundColor = App.PrimaryColor,
                 Children =
                 {
-                    new Label { Text = "Update available", FontAttributes = FontAttributes.Bold, FontSize = 20, HorizontalOptions = LayoutOptions.Center },
-                    new Label { Text = "A new version of the program is available. It is installed when the program closes.", HorizontalOptions = LayoutOptions.Center },
+                    new Label { Text = "Dostępna aktualizacja", FontAttributes = FontAttributes.Bold, FontSize = 20, HorizontalOptions = LayoutOptions.Center },
+                    new Label { Text = "Dostępna jest nowa wersja programu. Zostanie zainstalowana przy zamknięciu programu.", HorizontalOptions = LayoutOptions.Center },
                     new HorizontalStackLayout { Spacing = 10, HorizontalOptions = LayoutOptions.Center, Children = { downloadButton, cancelButton } }
                 }
             };

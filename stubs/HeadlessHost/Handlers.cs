@@ -236,15 +236,25 @@ namespace HeadlessHost
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get, uri);
-                var cookies = string.Join("; ", Native.CoreWebView2.CookieManager.Cookies
-                    .Where(c => IsCookieFor(c, uri))
-                    .Select(c => $"{c.Name}={c.Value}"));
+                var cookieManager = Native.CoreWebView2.CookieManager;
+                var cookies = string.Join("; ", (await cookieManager.GetCookiesAsync(url)).Select(c => $"{c.Name}={c.Value}"));
                 if (cookies.Length > 0)
                 {
                     request.Headers.Add("Cookie", cookies);
                 }
 
                 using var response = await Http.SendAsync(request);
+                // The cookies the page sets are kept, as the browser keeps them.
+                var setCookies = new CookieContainer();
+                foreach (var header in response.Headers.TryGetValues("Set-Cookie", out var values) ? values : Enumerable.Empty<string>())
+                {
+                    setCookies.SetCookies(uri, header);
+                }
+                foreach (Cookie cookie in setCookies.GetAllCookies())
+                {
+                    cookieManager.AddOrUpdateCookie(cookieManager.CreateCookie(cookie.Name, cookie.Value, cookie.Domain, cookie.Path));
+                }
+
                 var body = await response.Content.ReadAsStringAsync();
                 var title = Regex.Match(body, "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 State = $"loaded, HTTP {(int)response.StatusCode}" + (title.Success ? $", title \"{WebUtility.HtmlDecode(title.Groups[1].Value.Trim())}\"" : string.Empty);
@@ -255,14 +265,6 @@ namespace HeadlessHost
                 State = "failed: " + ex.Message;
                 return false;
             }
-        }
-
-        private static bool IsCookieFor(CoreWebView2Cookie cookie, Uri uri)
-        {
-            var domain = cookie.Domain.TrimStart('.');
-            return (uri.Host.Equals(domain, StringComparison.OrdinalIgnoreCase) || uri.Host.EndsWith("." + domain, StringComparison.OrdinalIgnoreCase))
-                && uri.AbsolutePath.StartsWith(cookie.Path, StringComparison.Ordinal)
-                && (!cookie.IsSecure || uri.Scheme == Uri.UriSchemeHttps);
         }
     }
 }

@@ -17,6 +17,10 @@ namespace ServerStandIn
         /// The hotel portal's page, served for every address under /portal/.
         /// </summary>
         public string Portal { get; set; }
+        /// <summary>
+        /// Documents under /portal/ by their path there, in base64.
+        /// </summary>
+        public Dictionary<string, string> PortalDocuments { get; set; } = new();
 
         public class Client
         {

@@ -1,7 +1,9 @@
 // Stands in for the servers the ApplicationCommon clients call, which cannot be had here: the
 // sign-in service and the maker's servers, Gateway (sign-in, translations tables), HotelOnline
 // (workstation configuration, VAT rates), IxtaTra (report schemes) and the update package server.
-// One HTTP server on 127.0.0.1 answers every request from its data file (data/servers.json).
+// One HTTP server on 127.0.0.1 answers every request from its data file (data/servers.json), read
+// again for each request, so a change to the file is served at once.
+using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -26,7 +28,7 @@ namespace ServerStandIn
         internal static WebApplication StartApplication(int port, string dataFile)
         {
             dataFile = Path.GetFullPath(dataFile ?? DefaultDataFile);
-            var data = JsonSerializer.Deserialize<ServerData>(File.ReadAllText(dataFile));
+            Func<ServerData> data = () => JsonSerializer.Deserialize<ServerData>(File.ReadAllText(dataFile));
 
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -36,7 +38,7 @@ namespace ServerStandIn
             MapGateway(app, data);
             MapHotelOnline(app, data);
             MapIxtaTra(app, data);
-            app.MapGet("/portal/{**page}", () => Results.Content(data.Portal, "text/html"));
+            MapPortal(app, data);
             MapInstallation(app, data, Path.GetDirectoryName(dataFile));
 
             app.StartAsync().GetAwaiter().GetResult();
@@ -48,11 +50,11 @@ namespace ServerStandIn
             return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First().TrimEnd('/') + "/";
         }
 
-        private static void MapGateway(WebApplication app, ServerData data)
+        private static void MapGateway(WebApplication app, Func<ServerData> data)
         {
             app.MapPost("/gateway/credentials/validate", (Credentials credentials) =>
             {
-                var client = data.Clients.FirstOrDefault(c => c.Accounts.Any(a => string.Equals(a.Email, credentials.Email, StringComparison.OrdinalIgnoreCase)));
+                var client = data().Clients.FirstOrDefault(c => c.Accounts.Any(a => string.Equals(a.Email, credentials.Email, StringComparison.OrdinalIgnoreCase)));
                 var account = client?.Accounts.First(a => string.Equals(a.Email, credentials.Email, StringComparison.OrdinalIgnoreCase));
                 string reason = account == null ? "EmailNotFound"
                     : account.Password != credentials.Password ? "PasswordIncorect"
@@ -79,8 +81,8 @@ namespace ServerStandIn
             {
                 var records = tableName switch
                 {
-                    "TranslationsLanguages" => data.Languages,
-                    "TranslatedTextsTables" => data.TranslatedTexts,
+                    "TranslationsLanguages" => data().Languages,
+                    "TranslatedTextsTables" => data().TranslatedTexts,
                     _ => null,
                 };
                 return records == null ? Results.NotFound() : Results.Ok(records.Select(Timestamp).DefaultIfEmpty(0).Max());
@@ -94,9 +96,9 @@ namespace ServerStandIn
 
                 IEnumerable<JsonElement> records;
                 if (actionName == "GetTranslationsLanguagesRecords")
-                    records = data.Languages;
+                    records = data().Languages;
                 else if (actionName == "GetTranslatedTexts" && !string.IsNullOrEmpty(languageSymbol))
-                    records = data.TranslatedTexts.Where(t => t.GetProperty("LanguageSymbol").GetString() == languageSymbol);
+                    records = data().TranslatedTexts.Where(t => t.GetProperty("LanguageSymbol").GetString() == languageSymbol);
                 else if (actionName == "GetTranslatedTexts")
                     return Results.BadRequest("languageSymbol is required");
                 else
@@ -106,11 +108,11 @@ namespace ServerStandIn
             });
         }
 
-        private static void MapHotelOnline(WebApplication app, ServerData data)
+        private static void MapHotelOnline(WebApplication app, Func<ServerData> data)
         {
             app.MapGet("/hotelonline/starter-configuration/{positionToken}", (string positionToken, HttpRequest request) =>
             {
-                var client = data.Clients.FirstOrDefault(c => c.ClientApiToken == BearerToken(request));
+                var client = data().Clients.FirstOrDefault(c => c.ClientApiToken == BearerToken(request));
                 if (client == null)
                     return Results.Unauthorized();
 
@@ -120,7 +122,7 @@ namespace ServerStandIn
 
             app.MapGet("/hotelonline/vat-rates/{clientToken}", (string clientToken, HttpRequest request) =>
             {
-                var client = data.Clients.FirstOrDefault(c => c.ClientToken == clientToken);
+                var client = data().Clients.FirstOrDefault(c => c.ClientToken == clientToken);
                 if (client == null)
                     return Results.NotFound();
 
@@ -128,26 +130,48 @@ namespace ServerStandIn
             });
         }
 
-        private static void MapIxtaTra(WebApplication app, ServerData data)
+        private static void MapIxtaTra(WebApplication app, Func<ServerData> data)
         {
             app.MapPost("/ixtatra/report-schemes/{name}", (string name) =>
-                data.ReportSchemes.TryGetValue(name, out var scheme) ? Results.Text(scheme, "application/xml") : Results.NotFound());
+                data().ReportSchemes.TryGetValue(name, out var scheme) ? Results.Text(scheme, "application/xml") : Results.NotFound());
         }
 
-        private static void MapInstallation(WebApplication app, ServerData data, string dataFolder)
+        /// <summary>
+        /// The portal's page opens a session (a cookie); its documents are served only within one.
+        /// </summary>
+        private static void MapPortal(WebApplication app, Func<ServerData> data)
         {
-            string packageFile = Path.Combine(dataFolder, data.Installation.PackageFile);
-            string packageName = Path.GetFileName(packageFile);
+            var sessions = new ConcurrentDictionary<string, bool>();
+            app.MapGet("/portal/{**page}", (string page, HttpContext context) =>
+            {
+                if (!data().PortalDocuments.TryGetValue(page ?? "", out var document))
+                {
+                    string session = Guid.NewGuid().ToString("N");
+                    sessions[session] = true;
+                    context.Response.Headers.SetCookie = $"{PortalSessionCookie}={session}; Path=/portal";
+                    return Results.Content(data().Portal, "text/html");
+                }
+
+                return context.Request.Cookies.TryGetValue(PortalSessionCookie, out var cookie) && sessions.ContainsKey(cookie)
+                    ? Results.File(Convert.FromBase64String(document), "application/pdf") : Results.Unauthorized();
+            });
+        }
+
+        private static void MapInstallation(WebApplication app, Func<ServerData> data, string dataFolder)
+        {
+            string packageFile() => Path.Combine(dataFolder, data().Installation.PackageFile);
 
             app.MapGet("/install/latest", (HttpRequest request) => Results.Ok(new
             {
-                Version = data.Installation.LatestVersion,
-                PackageUrl = $"{request.Scheme}://{request.Host}/install/packages/{packageName}",
+                Version = data().Installation.LatestVersion,
+                PackageUrl = $"{request.Scheme}://{request.Host}/install/packages/{Path.GetFileName(packageFile())}",
             }));
 
             app.MapGet("/install/packages/{fileName}", (string fileName) =>
-                fileName == packageName ? Results.File(File.ReadAllBytes(packageFile), "application/octet-stream", packageName) : Results.NotFound());
+                fileName == Path.GetFileName(packageFile()) ? Results.File(File.ReadAllBytes(packageFile()), "application/octet-stream", fileName) : Results.NotFound());
         }
+
+        private const string PortalSessionCookie = "portal_session";
 
         private static long Timestamp(JsonElement record) => record.GetProperty("Timestamp").GetInt64();
 

@@ -2,7 +2,10 @@
 // control exposes (Windows only). The .NET build in the Microsoft.Web.WebView2 package raises its
 // events as EventHandler<T>, which the app's (CoreWebView2 sender, ...) handlers do not fit, and its
 // WinRT projection needs CsWinRT, which is not served here. Only the members the app's files use.
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Windows.Foundation;
 
 namespace Microsoft.Web.WebView2.Core
@@ -29,11 +32,12 @@ namespace Microsoft.Web.WebView2.Core
     }
 
     /// <summary>
-    /// The browser's cookie store; the host sends its cookies with each page it loads.
+    /// The browser's cookie store: the cookies the app adds and those the loaded pages set. The host
+    /// sends those of an address with each page it loads.
     /// </summary>
     public class CoreWebView2CookieManager
     {
-        internal List<CoreWebView2Cookie> Cookies { get; } = new List<CoreWebView2Cookie>();
+        private readonly List<CoreWebView2Cookie> _cookies = new List<CoreWebView2Cookie>();
 
         public CoreWebView2Cookie CreateCookie(string name, string value, string domain, string path)
         {
@@ -42,8 +46,22 @@ namespace Microsoft.Web.WebView2.Core
 
         public void AddOrUpdateCookie(CoreWebView2Cookie cookie)
         {
-            Cookies.RemoveAll(c => c.Name == cookie.Name && c.Domain == cookie.Domain && c.Path == cookie.Path);
-            Cookies.Add(cookie);
+            _cookies.RemoveAll(c => c.Name == cookie.Name && c.Domain == cookie.Domain && c.Path == cookie.Path);
+            _cookies.Add(cookie);
+        }
+
+        /// <summary>
+        /// The cookies a request to the address carries: its host or a parent domain, a path it
+        /// starts with, secure ones over https only.
+        /// </summary>
+        public Task<IReadOnlyList<CoreWebView2Cookie>> GetCookiesAsync(string uri)
+        {
+            var address = new Uri(uri);
+            IReadOnlyList<CoreWebView2Cookie> cookies = _cookies.Where(cookie =>
+                (address.Host.Equals(cookie.Domain.TrimStart('.'), StringComparison.OrdinalIgnoreCase) || address.Host.EndsWith("." + cookie.Domain.TrimStart('.'), StringComparison.OrdinalIgnoreCase))
+                && address.AbsolutePath.StartsWith(cookie.Path, StringComparison.Ordinal)
+                && (!cookie.IsSecure || address.Scheme == Uri.UriSchemeHttps)).ToList();
+            return Task.FromResult(cookies);
         }
     }
 

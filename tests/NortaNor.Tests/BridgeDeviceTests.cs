@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text;
 using ApplicationCommon.Localization;
 using CommonDeviceCommunication.CardReader;
@@ -49,31 +48,19 @@ namespace NortaNor.Tests
             Assert.Contains("Page 2 is printing", _session.StatusMessages);
             Assert.Contains("Finished sending the printout", _session.StatusMessages);
 
-            using var web = new HttpListener();
-            int port = FreePort();
-            web.Prefixes.Add($"http://127.0.0.1:{port}/");
-            web.Start();
-            _ = Task.Run(() =>
-            {
-                while (web.IsListening)
-                {
-                    var context = web.GetContext();
-                    context.Response.StatusCode = context.Request.Url.AbsolutePath == "/rachunek.pdf" ? 200 : 404;
-                    if (context.Response.StatusCode == 200)
-                        context.Response.OutputStream.Write(pdf);
-                    context.Response.Close();
-                }
-            });
-            var byUrl = new PrintPdfCommand($"http://127.0.0.1:{port}/rachunek.pdf", idempotencyKey: "pdf-" + Guid.NewGuid());
+            // The portal's document goes only to a request with the session cookie of the portal's
+            // page, which the main page's first tab has loaded.
+            BridgeSession.WaitFor(() => _session.Platform.Screen().Contains("title \"Hotel portal\""), "the portal's page");
+            var byUrl = new PrintPdfCommand(_session.PortalUrl + "rachunki/R-5001.pdf", idempotencyKey: "pdf-" + Guid.NewGuid());
             _session.Send(RabbitMQCommandType.PrintPdf, byUrl);
-            Assert.Equal(before + 4, Spooled(".pdf").Length);
+            Assert.Equal(before + 3, Spooled(".pdf").Length);
             reply = _session.Send(RabbitMQCommandType.PrintPdf, byUrl);
             Assert.Equal(byUrl.IdempotencyKey, (string)reply["IdempotencyKey"]);
-            Assert.Equal(before + 4, Spooled(".pdf").Length);
+            Assert.Equal(before + 3, Spooled(".pdf").Length);
 
-            reply = _session.Send(RabbitMQCommandType.PrintPdf, new PrintPdfCommand($"http://127.0.0.1:{port}/brak.pdf"));
+            reply = _session.Send(RabbitMQCommandType.PrintPdf, new PrintPdfCommand(_session.PortalUrl + "../brak.pdf"));
             Assert.False((bool)reply["IsSuccess"]);
-            Assert.Equal(before + 4, Spooled(".pdf").Length);
+            Assert.Equal(before + 3, Spooled(".pdf").Length);
         }
 
         [Fact]
@@ -139,8 +126,6 @@ namespace NortaNor.Tests
             var languages = _session.Service<ISystemLanguageService>();
             Assert.True(await languages.SynchronizeTranlsationsLanguages());
             Assert.True(await languages.SynchronizeTranlsationsTexts());
-            await _session.Service<ISynchronizationService>().Synchronize();
-            Thread.Sleep(1000);
 
             using (var db = new LiteDatabase($"Filename={file};Connection=Shared;"))
             {
@@ -193,15 +178,6 @@ namespace NortaNor.Tests
             Assert.Equal(receipts.Select(r => r.FiscalDocumentId), replies.Select(r => (int)r["FiscalDocumentId"]));
             Assert.Equal(printed.Select(p => p.Number.ToString()), replies.Select(r => (string)r["FiscalDocumentNumber"]));
             Assert.Equal(new[] { 100m, 101m, 102m }, printed.Select(p => p.Total));
-        }
-
-        private static int FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

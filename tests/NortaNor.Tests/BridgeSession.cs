@@ -36,6 +36,7 @@ namespace NortaNor.Tests
         internal readonly CardReaderDevice CardReader = new CardReaderDevice();
         internal readonly string ClientToken = "BRIDGE" + Guid.NewGuid().ToString("N")[..8];
         internal readonly string PrinterName;
+        internal readonly string PortalUrl;
         internal readonly HeadlessPlatform Platform;
         private readonly RabbitMqConnectionProvider _broker;
 
@@ -43,6 +44,7 @@ namespace NortaNor.Tests
         {
             PrinterName = "Bridge-" + ClientToken;
             var server = StartServer();
+            PortalUrl = server + "portal/";
             var settings = new Dictionary<string, string>
             {
                 ["GatewayInternalApiSettigns__BaseUrl"] = "gateway/", ["HotelOnlineInternalApiSettings__BaseUrl"] = "hotelonline/",

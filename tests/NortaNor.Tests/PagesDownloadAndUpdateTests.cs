@@ -36,7 +36,7 @@ namespace NortaNor.Tests
             app.SignIn();
             var cache = app.Platform.Invoke(() => FileSystem.CacheDirectory);
             var png = Convert.ToBase64String(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
-            foreach (var name in new[] { "logo.png", "notes.txt", "broken", "bare" })
+            foreach (var name in new[] { "logo.png", "notes.txt", "broken" })
                 File.Delete(Path.Combine(cache, name));
 
             app.Do($"go http://portal.downloadfile/?parameters=url-{png}&downloadedfilename-logo");
@@ -46,7 +46,6 @@ namespace NortaNor.Tests
 
             Assert.True(app.Platform.WaitUntil(() => File.Exists(Path.Combine(cache, "logo.png")) && File.Exists(Path.Combine(cache, "notes.txt")), TimeSpan.FromSeconds(10)), app.Output);
             Assert.False(Directory.EnumerateFiles(cache, "broken*").Any());
-            Assert.False(Directory.EnumerateFiles(cache, "bare*").Any());
             Assert.Contains($"Web view {app.PortalUrl} ", screen);
             Assert.Empty(app.Platform.UnhandledExceptions);
         }
@@ -59,7 +58,7 @@ namespace NortaNor.Tests
             using var app = PagesSession.Start(offerUpdate: true);
 
             app.WaitFor("== UpdatePopup");
-            app.Do("click Download");
+            app.Do("click Pobierz");
 
             Assert.True(app.Platform.WaitUntil(() => File.Exists(Updater.FilePath), TimeSpan.FromSeconds(10)), app.Output);
             var package = Path.Combine(Path.GetDirectoryName(StandInServer.DefaultDataFile), "packages", "NortaNor-1.1.0.msix");

@@ -1,3 +1,8 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
+using ApplicationCommon.Localization;
+using LiteDB;
+using NortaNor.Core.Localization;
 using NortaNor.Core.WebViewTab;
 using Xunit;
 
@@ -12,7 +17,7 @@ namespace NortaNor.Tests
             app.SignIn();
             var tabs = app.Service<WebViewTabService>();
 
-            var screen = app.WaitFor("Label \"Fiscal printer: on\"");
+            var screen = app.WaitFor("Label \"Drukarka fiskalna: włączona\"");
             Assert.Contains($"Web view {app.PortalUrl} (loaded, HTTP 200, title \"Hotel portal\")", screen);
 
             screen = app.Do($"newwindow {app.Server}portal/reservations");
@@ -28,15 +33,15 @@ namespace NortaNor.Tests
             Assert.Single(tabs.WebViewTabs);
             Assert.DoesNotContain("reservations", screen);
 
-            app.Do("click Restart fiscal printer");
+            app.Do("click Restart drukarki fiskalnej");
             screen = app.WaitFor("Label \"Restarting the fiscal printer\"");
-            screen = app.Do("click History");
+            screen = app.Do("click Historia");
             // The history above the status bar lists the message under its time.
             Assert.Matches($"Label \"{DateTime.Now:yyyy-MM-dd} [0-9:]+ *\"\\n *Label \"Restarting the fiscal printer\"", screen);
-            app.WaitFor("Label \"Fiscal printer: on\"");
+            app.WaitFor("Label \"Drukarka fiskalna: włączona\"");
 
-            Assert.StartsWith("== MainPage (theme Dark)", app.Do("click Theme"));
-            Assert.StartsWith("== MainPage (theme Light)", app.Do("click Theme"));
+            Assert.StartsWith("== MainPage (theme Dark)", app.Do("click Motyw"));
+            Assert.StartsWith("== MainPage (theme Light)", app.Do("click Motyw"));
             Assert.Empty(app.Platform.UnhandledExceptions);
         }
 
@@ -61,6 +66,33 @@ namespace NortaNor.Tests
             Assert.Equal(portal, Assert.Single(tabs.WebViewTabs));
             Assert.Contains($"Web view {app.PortalUrl} ", screen);
             Assert.DoesNotContain("U+F00D", screen);
+        }
+
+        [Fact]
+        public void ATextChangedOnTheServerAfterTheStart_ReachesTheStoreAndLiteDB_ThroughTheMainPagesSynchronization()
+        {
+            const string dataFileName = "pages-synchronization.json";
+            using var app = PagesSession.Start(server: PagesSession.StartServer("1.0.0", dataFileName));
+            app.WaitFor("Picker");
+
+            var data = JsonNode.Parse(File.ReadAllText(PagesSession.DataFile(dataFileName)));
+            var texts = data["TranslatedTexts"].AsArray();
+            var text = texts.Single(t => (string)t["LanguageSymbol"] == "EN" && (string)t["IdentityName"] == "PrzychodniePowinnyBycWydrukowane");
+            string changed = "The daily reports should be printed by " + Guid.NewGuid().ToString("N")[..6];
+            text["Text_0"] = changed;
+            text["Timestamp"] = texts.Max(t => (long)t["Timestamp"]) + 1;
+            File.WriteAllText(PagesSession.DataFile(dataFileName), data.ToJsonString());
+            // A main page opened earlier in this process has synchronized within the last 20 minutes.
+            typeof(SynchronizationService).GetField("lastSynchronizationDatetime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+
+            app.SignIn();
+            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IxtaTra", "TranslationsliteDB.db");
+            bool stored(IEnumerable<Culture> cultures) => cultures.Any(c => c.Name == "en" && c.Resources.Any(r => r.Text_0 == changed));
+            Assert.True(app.Platform.WaitUntil(() =>
+            {
+                using var db = new LiteDatabase($"Filename={file};Connection=Shared;");
+                return stored(LanguagesTranslationsStore.LanguageTranslations.Values) && stored(db.GetCollection<Culture>().FindAll());
+            }, TimeSpan.FromSeconds(20)), app.Output);
         }
     }
 }

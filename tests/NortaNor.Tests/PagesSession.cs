@@ -103,11 +103,14 @@ namespace NortaNor.Tests
             Platform.Dispose();
         }
 
+        internal static string DataFile(string name) => Path.Combine(Path.GetDirectoryName(StandInServer.DefaultDataFile), name);
+
         /// <summary>
         /// The stand-in's own data, with the fiscal printer at the tests' stand-in, no card reader
-        /// and, when latestVersion is given, that version on offer.
+        /// and, when latestVersion is given, that version on offer; the server reads the file again
+        /// for each request.
         /// </summary>
-        private static string StartServer(string latestVersion)
+        internal static string StartServer(string latestVersion, string dataFileName = null)
         {
             var data = JsonNode.Parse(File.ReadAllText(StandInServer.DefaultDataFile));
             foreach (var position in data["Clients"].AsArray().SelectMany(client => client["Positions"].AsArray()))
@@ -119,7 +122,7 @@ namespace NortaNor.Tests
             }
             data["Installation"]["LatestVersion"] = latestVersion ?? (string)data["Installation"]["LatestVersion"];
 
-            var dataFile = Path.Combine(Path.GetDirectoryName(StandInServer.DefaultDataFile), $"pages-{latestVersion ?? "newer"}.json");
+            var dataFile = DataFile(dataFileName ?? $"pages-{latestVersion ?? "newer"}.json");
             File.WriteAllText(dataFile, data.ToJsonString());
             return StandInServer.Start(0, dataFile);
         }

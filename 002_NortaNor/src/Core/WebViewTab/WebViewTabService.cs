@@ -60,12 +60,13 @@ namespace NortaNor.Core.WebViewTab
             });
 
             customWebView.Navigating += (sender, e) => e.Cancel = HandleActionLink(e.Url);
-            customWebView.Navigated += (sender, e) =>
+            customWebView.Navigated += async (sender, e) =>
             {
                 if (e.Result == WebNavigationResult.Success)
                 {
                     webViewTab.CurrentUri = new Uri(e.Url);
                     webViewTab.HasNavigated = true;
+                    await KeepCookies(customWebView, e.Url);
                 }
             };
             customWebView.NewWindowRequested += (sender, url) =>
@@ -139,6 +140,19 @@ namespace NortaNor.Core.WebViewTab
             {
                 await webViewTab.CustomWebView.EvaluateJavaScriptAsync(
                     $"document.documentElement.setAttribute('data-theme', '{(isDarkTheme ? "dark" : "light")}')");
+            }
+        }
+
+        /// <summary>
+        /// The page's cookies go with the PDFs that the printer service fetches from the portal.
+        /// </summary>
+        private static async Task KeepCookies(CustomWebView customWebView, string url)
+        {
+            if (customWebView.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.WebView2 { CoreWebView2: not null } nativeWebView)
+            {
+                var cookies = await nativeWebView.CoreWebView2.CookieManager.GetCookiesAsync(url);
+                MauiProgram.WindowsCookies.RemoveAll(kept => cookies.Any(cookie => cookie.Name == kept.Name && cookie.Domain == kept.Domain && cookie.Path == kept.Path));
+                MauiProgram.WindowsCookies.AddRange(cookies);
             }
         }
 
