@@ -115,6 +115,52 @@ public class BrokerTests
     }
 
     [Fact]
+    public async Task SendCommandAndWait_called_twice_at_once_gives_each_call_its_own_reply()
+    {
+        using var provider = Provider(10);
+        using var channel = (await provider.GetConnectionAsync()).CreateModel();
+        channel.QueueDeclare(Queue, true, false, false, null);
+        try
+        {
+            // The position answers once both commands have come, the later one first.
+            var requests = new List<(IBasicProperties properties, byte[] body)>();
+            var firstCame = new TaskCompletionSource();
+            var consumer = new EventingBasicConsumer(channel);
+            consumer.Received += (_, request) =>
+            {
+                requests.Add((request.BasicProperties, request.Body.ToArray()));
+                firstCame.TrySetResult();
+                if (requests.Count < 2)
+                    return;
+                foreach (var (properties, body) in Enumerable.Reverse(requests))
+                {
+                    RozkazDF rozkaz = JsonConvert.DeserializeObject<RozkazDF>(new RabbitMQMessage<object>(body).Value.Object.ToString());
+                    var props = channel.CreateBasicProperties();
+                    props.CorrelationId = properties.CorrelationId;
+                    var result = new FiscalPrinterResultDTO(null, rozkaz.FiscalDocumentId, 0, null, false, null);
+                    channel.BasicPublish(string.Empty, properties.ReplyTo, props,
+                        new RabbitMQMessage<FiscalPrinterResultDTO>(_client, _position, RabbitMQCommandType.PrintFiscalResult, result).Serialize());
+                }
+            };
+            channel.BasicConsume(Queue, true, consumer);
+            using var backOffice = new BackOffice(_client, _position, provider);
+
+            Task<object> send(int id) => Task.Run(() =>
+                backOffice.sendCommandAndWait(RabbitMQCommandType.PrintFiscal, new PrintFiscalDocumentCommand(EnumRodzajOperacji.Paragon) { FiscalDocumentId = id }));
+            var first = send(1);
+            await firstCame.Task;
+            object[] replies = await Task.WhenAll(first, send(2));
+
+            Assert.All(replies, reply => Assert.IsNotType<object>(reply));
+            Assert.Equal(new[] { 1, 2 }, replies.Select(reply => JsonConvert.DeserializeObject<FiscalPrinterResultDTO>(reply.ToString()).FiscalDocumentId));
+        }
+        finally
+        {
+            channel.QueueDelete(Queue);
+        }
+    }
+
+    [Fact]
     public void SendCommandAndWait_gives_up_after_the_command_timeout()
     {
         using var provider = Provider(1);

@@ -49,18 +49,20 @@ namespace RabbitMQCommunication.Common
             {
                 _logger.Info($"sendCommandAndWait with commandType: {commandType}");
                 var conn = _rabbitMqConnectionProvider.GetConnectionAsync(timeoutCancellation.Token).GetAwaiter().GetResult();
-                // Each call gets its own channel, so calls do not share consumer state.
-                var channel = conn.CreateModel();
+                // Each call gets its own channel, so calls do not share consumer state; it is
+                // disposed on every path, an exception included.
+                using var channel = conn.CreateModel();
 
                 // Declared non-durable, exclusive and auto-delete, so the queue goes away when its
-                // channel closes.
-                channel.QueueDeclare(_syncReplyChannel, false, true, true, null);
+                // channel closes. Each call has its own reply queue, so concurrent calls never
+                // consume each other's replies.
+                string replyQueue = channel.QueueDeclare(_syncReplyChannel + "_" + Guid.NewGuid().ToString("N"), false, true, true, null).QueueName;
 
                 var msg = new RabbitMQMessage<T>(_queueNameCompositor.ClientToken, _queueNameCompositor.PositionToken, commandType, commandObject);
 
                 var props = channel.CreateBasicProperties();
                 props.CorrelationId = Guid.NewGuid().ToString();
-                props.ReplyTo = _syncReplyChannel;
+                props.ReplyTo = replyQueue;
 
                 byte[] messageBytes = msg.Serialize();
 
@@ -90,7 +92,7 @@ namespace RabbitMQCommunication.Common
                 };
                 // The consumer starts before publishing, so a fast reply cannot arrive before
                 // anyone is listening.
-                channel.BasicConsume(_syncReplyChannel, true, consumer);
+                channel.BasicConsume(replyQueue, true, consumer);
                 channel.BasicPublish(string.Empty, _queueNameCompositor.ComposeQueueName(commandType), props, messageBytes);
 
                 // Polls every 100 ms, so a reply is noticed at most about 0.1 s late.
@@ -101,7 +103,7 @@ namespace RabbitMQCommunication.Common
 
                 if (!isReceived)
                 {
-                    _logger.Error($"RabbitMQ response timeout after {responseTimeout.TotalSeconds} seconds. commandType: {commandType}, replyChannel: {_syncReplyChannel}");
+                    _logger.Error($"RabbitMQ response timeout after {responseTimeout.TotalSeconds} seconds. commandType: {commandType}, replyChannel: {replyQueue}");
                 }
 
                 channel.Close();
