@@ -164,9 +164,11 @@ namespace CommonDeviceCommunication.DrukarkaFiskalna
 
             // The first five characters are skipped as a reply prefix; the error code is taken
             // from the first field only when there are more than three fields and the last has
-            // more than three characters. Otherwise BladWykonaniaRozkazu keeps its previous value.
+            // more than three characters. Otherwise BladWykonaniaRozkazu stays 0, never the code
+            // of an earlier command.
             if (OdpowiedzDrukarki.Length > 5)
             {
+                BladWykonaniaRozkazu = 0;
                 OdpowiedzDrukarki = OdpowiedzDrukarki.Substring(5);
                 String[] OdpowiedzTablica = OdpowiedzDrukarki.Split(new Char[] { ';', '/' });
                 if (OdpowiedzTablica.Length > 3)
