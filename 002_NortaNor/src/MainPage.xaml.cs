@@ -69,8 +69,8 @@ namespace NortaNor
             var okButton = new Button { Text = "OK" };
 
             Label countdownLabel = null;
-            // Set by either button so the countdown loop stops and does not close the modal a
-            // second time.
+            // Set by either button or by the timeout, whichever comes first, so the modal is
+            // closed only once.
             bool userResponded = false;
             ContentPage popUp = null;
 
@@ -141,6 +141,8 @@ namespace NortaNor
             // same moment; the timeout path uses TrySetResult.
             okButton.Command = new Command(() =>
             {
+                if (userResponded)
+                    return;
                 userResponded = true;
                 tcs.SetResult(true); // Confirmed
 
@@ -149,6 +151,8 @@ namespace NortaNor
 
             cancelButton.Command = new Command(() =>
             {
+                if (userResponded)
+                    return;
                 userResponded = true;
                 tcs.SetResult(false); // Cancelled
 
@@ -174,7 +178,15 @@ namespace NortaNor
                 if (!userResponded)
                 {
                     //natychmiast wyłącza pop-up
-                    await MainThread.InvokeOnMainThreadAsync(async () => await Navigation.PopModalAsync());
+                    // Checked again on the main thread, where the buttons run, so a press just
+                    // before the timeout does not close the modal a second time.
+                    await MainThread.InvokeOnMainThreadAsync(async () =>
+                    {
+                        if (userResponded)
+                            return;
+                        userResponded = true;
+                        await Navigation.PopModalAsync();
+                    });
                     // An unanswered pop-up counts as confirmed.
                     tcs.TrySetResult(true);
                 }

@@ -124,6 +124,11 @@ public class CustomWebView : WebView
     private void WebView_Tapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
     {
         Microsoft.UI.Xaml.Controls.WebView2 wv = sender as Microsoft.UI.Xaml.Controls.WebView2;
+        // A tap before the core web view is ready subscribes nothing; a later tap does.
+        if (wv?.CoreWebView2 == null)
+        {
+            return;
+        }
         // Removing the handler before adding it means repeated taps leave exactly one
         // subscription.
         wv.CoreWebView2.NewWindowRequested -= this.CoreWebView2_NewWindowRequested;

@@ -25,15 +25,16 @@ namespace NortaNor.Core
         }
 
         /// <summary>
-        /// Posts to the URL and saves the response body as a .repx file; an empty body saves
-        /// nothing.
+        /// Posts to the URL and saves the response body as a .repx file; an empty body or an error
+        /// status saves nothing.
         /// </summary>
         internal async Task DownloadSchemeFileAsync(string url, string fileName)
         {
             try
             {
-                // The response status is not checked, so an error body is saved as the file.
+                // An error status throws here, so an error body is never saved as the file.
                 var response = await _ixtaTraInternalApiClient.httpClient.PostAsync(url, null);
+                response.EnsureSuccessStatusCode();
 
                 var fileBytes = await response.Content.ReadAsByteArrayAsync();
 

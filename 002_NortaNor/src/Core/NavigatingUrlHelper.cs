@@ -20,9 +20,13 @@ namespace NortaNor.Core
         public NavigatingUrlHelper(string url)
         {
             _originalUrl = url;
-            // A URL with no dot leaves one part, so reading _urlParts[1] throws
-            // IndexOutOfRangeException.
+            // A URL with no dot leaves one part and has no action.
             _urlParts = url.Split('.');
+            if (_urlParts.Length < 2)
+            {
+                UrlAction = UrlAction.None;
+                return;
+            }
 
             if (_urlParts[1].ToLower().Contains("downloadfile"))
                 UrlAction = UrlAction.DownloadFile;

@@ -181,14 +181,13 @@ internal class BaseLiteDBOps
     }
 
     /// <summary>
-    /// Opens a database that is never disposed, so the file handle stays open until it is
-    /// collected.
+    /// Opens the database for the commit and disposes it, so the file handle is released.
     /// </summary>
     internal virtual bool Commit()
     {
         try
         {
-            var db = new LiteDatabase(GetliteDbConnectionString());
+            using var db = new LiteDatabase(GetliteDbConnectionString());
 
             return db.Commit();
         }

@@ -9,5 +9,7 @@ namespace ApplicationCommon.Localization
     {
         Task<bool> SynchronizeTranlsationsLanguages();
         Task<bool> SynchronizeTranlsationsTexts();
+        Task<bool> TranslationsLanguagesShouldBeUpdated();
+        Task<bool> TranslationsTextsShouldBeUpdated();
     }
 }

@@ -91,7 +91,7 @@ namespace NortaNor.Core.CardReader
             catch (Exception ex)
             {
                 _cardReaderLogger.Error(ex);
-                CardReaderLoop.Instance._onOdebranoCzytnikRS -= Instance_OnReadedByCardReader;
+                CardReaderLoop.Instance?._onOdebranoCzytnikRS -= Instance_OnReadedByCardReader;
                 var clientToken = message.Value.ClientToken;
                 var positionToken = message.Value.PositionToken;
                 var result = new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.ReadCardResult, new ResultDTO(0, false, "Exception", _data, null)).Serialize();

@@ -38,8 +38,10 @@ namespace NortaNor.Core.Localization
             // both get through before the flag is set.
             if (lastSynchronizationDatetime < DateTime.Now.AddMinutes(-20) && synchronizationInProgressStatus == false)
             {
-                bool languagesShouldBeUpdated = await TranslationsLanguagesShouldBeUpdated();
-                bool textsShouldBeUpdated = await TranslationsTextsShouldBeUpdated();
+                // The language service keeps the timestamps of what it last stored, so only newer
+                // data on the server starts a download.
+                bool languagesShouldBeUpdated = await _systemLanguageService.TranslationsLanguagesShouldBeUpdated();
+                bool textsShouldBeUpdated = await _systemLanguageService.TranslationsTextsShouldBeUpdated();
 
                 if (languagesShouldBeUpdated || textsShouldBeUpdated)
                 {

@@ -158,12 +158,11 @@ public class WebViewTabItem
 
         WebViewTabContainer.BackgroundColor = Colors.White;
 
+        // The header is made visible before the fade, so the fade-in is seen.
+        WebViewTabContainer.IsVisible = true;
         // This is async void, so callers do not wait for the 200 ms fade, and errors cannot be
         // caught by the caller.
         await WebViewTabContainer.FadeTo(1, 200);
-        // The opacity animation is awaited before IsVisible is set, so the header's visible state
-        // is set only after the fade completes.
-        WebViewTabContainer.IsVisible = true;
         CustomWebView.IsVisible = true;
     }
 
