@@ -330,6 +330,7 @@ namespace NortaNor
                     new RowDefinition {Height = GridLength.Auto},
                     new RowDefinition {Height = GridLength.Auto},
                     new RowDefinition {Height = GridLength.Auto},
+                    new RowDefinition {Height = GridLength.Auto},
                     new RowDefinition {Height = GridLength.Auto}
                 },
                 ColumnDefinitions = {
@@ -453,8 +454,7 @@ namespace NortaNor
 
             if (languages.Count > 0)
             {
-                // The picker goes below the error label, in the row after the seven rows defined
-                // for the form.
+                // The picker goes below the error label, in the form's eighth row.
                 _grid.Add(_languagePicker, 0, 7);
             }
 
@@ -531,10 +531,10 @@ namespace NortaNor
 
         private void NativeView_PreviewKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
         {
-            if (e.Key == VirtualKey.Enter)
+            if (e.Key == VirtualKey.Enter && _loginButton.IsEnabled)
             {
-                // Enter behaves like a click. The button's disabled state does not block this
-                // path, because the handler is called directly.
+                // Enter behaves like a click, and like a click it does nothing while the button is
+                // disabled: during a login or while the update overlay is shown.
                 OnLoginButtonClicked(sender, null);
             }
         }

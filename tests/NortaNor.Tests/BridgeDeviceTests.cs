@@ -104,6 +104,12 @@ namespace NortaNor.Tests
             Assert.True(DateTime.Now - started >= TimeSpan.FromSeconds(30));
         }
 
+        private JToken UpdateConfigurationTo(string data)
+        {
+            File.WriteAllText(_session.DataFile, data);
+            return _session.Send(RabbitMQCommandType.UpdateConfiguration, new UpdateConfigurationCommand(0))["IsSuccess"];
+        }
+
         [Fact]
         public void UpdateConfiguration_RestartsTheDevicesWithTheFetchedConfiguration_WithAStatusBarMessage()
         {
@@ -116,6 +122,22 @@ namespace NortaNor.Tests
             Assert.Equal("Configuration update - succeeded", _session.StatusMessages.First());
             Assert.NotSame(fiscalLoop, FiscalPrinterLoop.Instance);
             Assert.NotSame(cardReaderLoop, CardReaderLoop.Instance);
+            Assert.False(_session.Send(RabbitMQCommandType.PrintDayFiscalReport, new PrintCustomFiscalReportCommand(EnumRodzajOperacji.RaportDobowy)).Value<bool>("IsError"));
+
+            // A printer link the printer cannot take: the restart button says that it failed.
+            var data = File.ReadAllText(_session.DataFile);
+            Assert.False((bool)UpdateConfigurationTo(data.Replace("127.0.0.1:" + _session.Printer.Port, "COM3")));
+            _session.Platform.Execute("click Restart drukarki fiskalnej");
+            BridgeSession.WaitFor(() => _session.StatusMessages.Contains("Error while restarting the fiscal printer"), "the restart's error");
+            Assert.True((bool)UpdateConfigurationTo(data));
+
+            // The server cannot give the configuration: the devices stay as they were, and the
+            // restart button asks the server again.
+            Assert.False((bool)UpdateConfigurationTo(data.Replace("\"PositionToken\":\"" + BridgeSession.PositionToken + "\"", "\"PositionToken\":\"-\"")));
+            File.WriteAllText(_session.DataFile, data);
+            fiscalLoop = FiscalPrinterLoop.Instance;
+            _session.Platform.Execute("click Restart drukarki fiskalnej");
+            BridgeSession.WaitFor(() => FiscalPrinterLoop.Instance != null && FiscalPrinterLoop.Instance != fiscalLoop, "the restarted printer loop");
             Assert.False(_session.Send(RabbitMQCommandType.PrintDayFiscalReport, new PrintCustomFiscalReportCommand(EnumRodzajOperacji.RaportDobowy)).Value<bool>("IsError"));
         }
 

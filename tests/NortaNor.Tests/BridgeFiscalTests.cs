@@ -1,4 +1,9 @@
+using System.Reflection;
 using CommonDeviceCommunication.DrukarkaFiskalna;
+using Newtonsoft.Json.Linq;
+using NortaNor.Core;
+using NortaNor.Core.Configuration;
+using RabbitMQCommunication.Commands;
 using RabbitMQCommunication.Commands.FiscalDevice;
 using RabbitMQCommunication.Common;
 using Xunit;
@@ -155,11 +160,62 @@ namespace NortaNor.Tests
         }
 
         [Fact]
-        public void PrintedLines_CarryTheVatSymbolsOfTheServersTable()
+        public void APrinterError_FailsTheReportTheClockAndTheDrawer_NotTheResultOfTheReceiptBefore()
+        {
+            var commands = new (RabbitMQCommandType, ICommandObjectDecorator)[]
+            {
+                (RabbitMQCommandType.PrintDayFiscalReport, new PrintCustomFiscalReportCommand(EnumRodzajOperacji.RaportDobowy)),
+                (RabbitMQCommandType.SetFiscalPrinterHours, new SetFiscalPrinterHoursCommand(EnumRodzajOperacji.UstawienieZegara) { DataWystawienia = new DateTime(2026, 12, 14, 9, 0, 0) }),
+                (RabbitMQCommandType.OpenMoneyBox, new OpenMoneyBoxCommand(EnumRodzajOperacji.OtwarcieSzuflady)),
+            };
+            foreach (var (commandType, command) in commands)
+            {
+                Assert.False((bool)_session.Send(RabbitMQCommandType.PrintFiscal, Document(EnumRodzajOperacji.Paragon, ("Woda", 1, 5m, 5)))["IsError"]);
+                _session.Printer.ErrorState = 3;
+                JObject reply;
+                try
+                {
+                    reply = _session.Send(commandType, command);
+                }
+                finally
+                {
+                    _session.Printer.ErrorState = 0;
+                }
+                Assert.False(reply.Value<bool?>("IsSuccess") ?? !reply.Value<bool>("IsError"), commandType.ToString());
+            }
+        }
+
+        [Fact]
+        public void WithoutAFiscalPrinterLoop_EachPrinterCommandIsAnsweredWithItsOwnError()
+        {
+            FiscalPrinterLoop.Instance.Stop();
+            try
+            {
+                var bill = Document(EnumRodzajOperacji.Faktura, ("Nocleg", 1, 200m, 8));
+                bill.NumerFaktury = "FV/" + bill.FiscalDocumentId;
+                foreach (var commandType in new[] { RabbitMQCommandType.PrintBill, RabbitMQCommandType.PrintInvoice, RabbitMQCommandType.PrintInvoiceDuplicate })
+                    Assert.True((bool)_session.Send(commandType, bill)["IsError"], commandType.ToString());
+                Assert.True((bool)_session.Send(RabbitMQCommandType.PrintDayFiscalReport, new PrintCustomFiscalReportCommand(EnumRodzajOperacji.RaportDobowy))["IsError"]);
+                Assert.True((bool)_session.Send(RabbitMQCommandType.SetFiscalPrinterHours, new SetFiscalPrinterHoursCommand(EnumRodzajOperacji.UstawienieZegara))["IsError"]);
+                Assert.False((bool)_session.Send(RabbitMQCommandType.OpenMoneyBox, new OpenMoneyBoxCommand(EnumRodzajOperacji.OtwarcieSzuflady))["IsSuccess"]);
+            }
+            finally
+            {
+                _session.Service<MainDeviceLoopManager>().RestartMainFiscalLoop();
+            }
+        }
+
+        [Fact]
+        public async Task PrintedLines_CarryTheVatSymbolsOfTheServersTable_WhichAreNotAboutToChange()
         {
             // The session's server has 23% under B and 8% under A.
             _session.Send(RabbitMQCommandType.PrintFiscal, Document(EnumRodzajOperacji.Paragon, ("Nocleg", 1, 300m, 8), ("Parking", 1, 20m, 23), ("Woda", 1, 5m, 5)));
             Assert.Equal(new[] { "A", "B", "C" }, Printed("PARAGON").Last().Lines.Select(l => l.Vat));
+
+            // The server's rates are the ones printed with, so no change is due (which would stop
+            // fiscal prints in the last minute of the day).
+            var isVatRatesWillBeChangedTomorow = typeof(VatRatesService).GetMethod("IsVatRatesWillBeChangedTomorow", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.False(await (Task<bool>)isVatRatesWillBeChangedTomorow.Invoke(_session.Service<VatRatesService>(), null));
         }
     }
 }

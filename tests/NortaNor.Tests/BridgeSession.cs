@@ -37,6 +37,7 @@ namespace NortaNor.Tests
         internal readonly string ClientToken = "BRIDGE" + Guid.NewGuid().ToString("N")[..8];
         internal readonly string PrinterName;
         internal readonly string PortalUrl;
+        internal string DataFile { get; private set; }
         internal readonly HeadlessPlatform Platform;
         private readonly RabbitMqConnectionProvider _broker;
 
@@ -154,9 +155,9 @@ namespace NortaNor.Tests
             position["StarterConfiguration"]["CardReaderSettings"]["ConnectionParameters"] = "127.0.0.1:" + CardReader.Port;
             data["Installation"]["LatestVersion"] = "1.0.0";
 
-            var dataFile = Path.Combine(Path.GetDirectoryName(StandInServer.DefaultDataFile), "bridge.json");
-            File.WriteAllText(dataFile, data.ToJsonString());
-            return StandInServer.Start(0, dataFile);
+            DataFile = Path.Combine(Path.GetDirectoryName(StandInServer.DefaultDataFile), "bridge.json");
+            File.WriteAllText(DataFile, data.ToJsonString());
+            return StandInServer.Start(0, DataFile);
         }
 
         /// <summary>

@@ -30,9 +30,13 @@ namespace NortaNor.Tests
             app.Do("click 3");
             app.WaitFor("Label \"Incorrect password\"");
 
+            // Enter while the sign-in runs does not start a second one.
             app.Do("type 2 " + PagesSession.Password);
-            app.Do("click 3");
+            app.Platform.Click("3");
+            app.Platform.PressEnter();
             app.WaitFor("== MainPage");
+            app.Platform.WaitForIdle();
+            Assert.Single(app.Platform.Invoke(() => app.Platform.Window.Page.Navigation.NavigationStack.OfType<MainPage>().ToList()));
 
             var stored = PagesSession.StoredClientConfiguration();
             Assert.Equal(("HPL01", "RECEPCJA1", "en"), (stored.ClientToken, stored.PositionToken, stored.CurrentCultureName));

@@ -93,12 +93,12 @@ namespace NortaNor.Core.Configuration
         }
         internal FiscalPrinterConnectionsSettings GetFicalPrinterConnetction()
         {
-            return GetStarterConfiguration().FiscalPrinterConnectionsSettings;
+            return GetStarterConfiguration()?.FiscalPrinterConnectionsSettings;
         }
 
         internal CardReaderSettings GetReaderSettingsAsync()
         {
-            return GetStarterConfiguration().CardReaderSettings;
+            return GetStarterConfiguration()?.CardReaderSettings;
         }
 
         internal void SetStarterConfiguration(StarterConfiguration starterConfiguration)
@@ -198,6 +198,9 @@ namespace NortaNor.Core.Configuration
             catch (Exception ex)
             {
                 _logger.Error(ex);
+                // The empty configuration set before the request is not kept, so the next call
+                // asks the server again.
+                _starterConfiguration = null;
                 return false;
             }
         }
@@ -233,8 +236,10 @@ namespace NortaNor.Core.Configuration
         {
             lock (translationsInitializationLock)
             {
-                translationsInitializationTask ??= Task.Run(
-                    () => InitializeTranslationsCore(logger, translationScopedService, starterInternalApiClient));
+                // A failed initialization is started again; a running or finished one is shared.
+                if (translationsInitializationTask == null || translationsInitializationTask.IsFaulted)
+                    translationsInitializationTask = Task.Run(
+                        () => InitializeTranslationsCore(logger, translationScopedService, starterInternalApiClient));
 
                 return translationsInitializationTask;
             }

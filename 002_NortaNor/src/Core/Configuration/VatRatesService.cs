@@ -44,9 +44,9 @@ namespace NortaNor.Core.Configuration
         }
 
         /// <summary>
-        /// Fetches the rates, refreshes the daily cache and records whether they differ. It returns
-        /// false when the client configuration is missing or incomplete. Exceptions are logged and
-        /// turned into false rather than rethrown.
+        /// Fetches the rates, records whether they differ from the rates in use today and refreshes
+        /// the daily cache. It returns false when the client configuration is missing or
+        /// incomplete. Exceptions are logged and turned into false rather than rethrown.
         /// </summary>
         private async Task<bool> sendIsVatAboutToChangeTomorowReuest()
         {
@@ -58,9 +58,11 @@ namespace NortaNor.Core.Configuration
                     // The API token is refreshed before every rates request.
                     _internalApiClient.UpdateClientApiToken();
                     var vatRates = await _internalApiClient.GetVatRatesAsync(clientConfiguration.ClientToken);
-                    _vats = new KeyValuePair<DateTime, List<VATRatesDTO.VATRate>>(DateTime.Now.Date, vatRates.VATRates);
                     var existingVatRates = GenerateDataset(vatRates.VATRates);
-                    _isTomoroVatsWillChange = new KeyValuePair<DateTime, bool?>(DateTime.Now.Date.AddDays(1).Date, existingVatRates.GetHashCode() != this.GetVatRates().GetHashCode());
+                    // The fetched rates are compared by content with the rates in use today, before
+                    // the cache takes the fetched ones.
+                    _isTomoroVatsWillChange = new KeyValuePair<DateTime, bool?>(DateTime.Now.Date.AddDays(1).Date, existingVatRates.GetXml() != (await this.GetVatRates()).GetXml());
+                    _vats = new KeyValuePair<DateTime, List<VATRatesDTO.VATRate>>(DateTime.Now.Date, vatRates.VATRates);
                     return true;
                 }
                 return false;

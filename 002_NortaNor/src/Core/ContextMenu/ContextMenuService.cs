@@ -50,9 +50,9 @@ namespace NortaNor.Core.ContextMenu
             try
             {
                 // The restart runs on a thread-pool thread so RestartMainFiscalLoop does not block
-                // the UI thread. The task is not awaited, so this method returns as soon as the
-                // work is queued.
-                Task.Run(() =>
+                // the UI thread. The task is awaited, so an error in the restart reaches the catch
+                // below and shows on the status bar.
+                await Task.Run(() =>
                 {
                     _mainDeviceLoopManager.RestartMainFiscalLoop();
                 });

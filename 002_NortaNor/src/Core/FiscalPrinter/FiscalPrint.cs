@@ -331,6 +331,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                     _response = null;
                     _isSuccess = null;
+                    success = false;
 
                     DateTime startTime = DateTime.Now;
                     this._enumStatusParagonu = RabbitMQCommunication.DTOs.FiscalDocumentStatus.SentToPrint;
@@ -696,7 +697,7 @@ namespace NortaNor.Core.FiscalPrinter
             {
                 _logger.Error(e);
                 _response = string.IsNullOrEmpty(_response) ? "Błąd ogólny" : _response;
-                var result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, "NULL", !_isSuccess.Value, _response);
+                var result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, "NULL", _isSuccess != true, _response);
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
                                                                            RabbitMQCommunication.Common.RabbitMQCommandType.PrintBillResult,
@@ -812,7 +813,7 @@ namespace NortaNor.Core.FiscalPrinter
             {
                 _logger.Error(e);
                 _response = string.IsNullOrEmpty(_response) ? "Błąd ogólny" : _response;
-                var result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, _invoicePrintNumber.ToString(), !_isSuccess.Value, _response);
+                var result = new FiscalPrinterResultDTO(rozkazDF.NumerFaktury.ToString(), rozkazDF.FiscalDocumentId, rozkazDF.TransactionId, _invoicePrintNumber.ToString(), _isSuccess != true, _response);
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
                                                                            RabbitMQCommunication.Common.RabbitMQCommandType.PrintInvoiceResult,
@@ -936,23 +937,26 @@ namespace NortaNor.Core.FiscalPrinter
                                                                                                         rozkazDF.NumerWydrukuFaktury,
                                                                                                         rozkazDF.TransactionId,
                                                                                                         0.ToString(),
-                                                                                                        !_isSuccess.Value,
+                                                                                                        _isSuccess != true,
                                                                                                         _response)).Serialize();
             }
         }
 
         /// <summary>
         /// Runs a daily report. message.Value.Object must already be a RozkazDF instance; unlike
-        /// the other handlers it is cast, not deserialized from JSON. _isSuccess is not reset here,
-        /// so a value left over from an earlier request ends the wait at once.
+        /// the other handlers it is cast, not deserialized from JSON. _isSuccess is reset first, so
+        /// only this report's own result ends the wait.
         /// </summary>
         public async Task<byte[]> PrintFiscalReport(RabbitMQCommunication.Common.RabbitMQMessage<object> message, NLog.ILogger logger)
         {
+            _logger = logger;
             RozkazDF rozkazDF = message.Value.Object as RozkazDF;
             _clientToken = message.Value.ClientToken;
             _positionToken = message.Value.PositionToken;
             try
             {
+                _response = null;
+                _isSuccess = null;
                 await ExecuteCommand(rozkazDF);
 
                 var startTime = System.DateTime.Now;
@@ -977,7 +981,7 @@ namespace NortaNor.Core.FiscalPrinter
             catch (Exception e)
             {
                 _logger.Error(e);
-                var result = new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber, rozkazDF.NumerWydrukuFaktury, rozkazDF.TransactionId, 0.ToString(), false, this._response);
+                var result = new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber, rozkazDF.NumerWydrukuFaktury, rozkazDF.TransactionId, 0.ToString(), true, this._response);
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
@@ -986,7 +990,7 @@ namespace NortaNor.Core.FiscalPrinter
             }
             finally
             {
-                if (_isSuccess.Value)
+                if (_isSuccess == true)
                 {
                     await _statusBarService.ShowMessageOnStatusBar(_customStringLocalizer.GetString(Translations.ZrzuconoPrzychodDnia), true);
                 }
@@ -998,20 +1002,23 @@ namespace NortaNor.Core.FiscalPrinter
         }
 
         /// <summary>
-        /// Sets the printer clock. It waits for the Sended status rather than for _isSuccess, and
-        /// takes the success flag from whatever _isSuccess holds once the wait ends.
+        /// Sets the printer clock. _isSuccess is reset first and the wait ends on the clock
+        /// command's own result; no status event comes for this command.
         /// </summary>
         public async Task<byte[]> SetFiscalPrinterHoursEvent(RabbitMQCommunication.Common.RabbitMQMessage<object> message, NLog.ILogger logger)
         {
+            _logger = logger;
             RozkazDF rozkazDF = JsonConvert.DeserializeObject<RozkazDF>(message.Value.Object.ToString());
             _clientToken = message.Value.ClientToken;
             _positionToken = message.Value.PositionToken;
             try
             {
+                _response = null;
+                _isSuccess = null;
                 await ExecuteCommand(rozkazDF);
 
                 var startTime = System.DateTime.Now;
-                WaitForFiscalCommand(startTime, () => this._enumStatusParagonu == RabbitMQCommunication.DTOs.FiscalDocumentStatus.Printed);
+                WaitForFiscalCommand(startTime, () => _isSuccess.HasValue);
 
                 if (!_isSuccess.HasValue)
                 {
@@ -1032,7 +1039,7 @@ namespace NortaNor.Core.FiscalPrinter
             catch (Exception e)
             {
                 _logger.Error(e);
-                var result = new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber, rozkazDF.NumerWydrukuFaktury, rozkazDF.TransactionId, 0.ToString(), false, this._response);
+                var result = new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber, rozkazDF.NumerWydrukuFaktury, rozkazDF.TransactionId, 0.ToString(), true, this._response);
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
@@ -1047,11 +1054,14 @@ namespace NortaNor.Core.FiscalPrinter
         /// </summary>
         public async Task<byte[]> OpenMoneyBoxEvent(RabbitMQCommunication.Common.RabbitMQMessage<object> message, NLog.ILogger logger)
         {
+            _logger = logger;
             OpenMoneyBoxCommand openMoneyBoxCommand = message.Value.Object as OpenMoneyBoxCommand;
             _clientToken = message.Value.ClientToken;
             _positionToken = message.Value.PositionToken;
             try
             {
+                _response = null;
+                _isSuccess = null;
                 await ExecuteCommand(openMoneyBoxCommand);
 
                 var startTime = System.DateTime.Now;
@@ -1090,7 +1100,7 @@ namespace NortaNor.Core.FiscalPrinter
             }
             finally
             {
-                if (_isSuccess.Value)
+                if (_isSuccess == true)
                 {
                     await _statusBarService.ShowMessageOnStatusBar(_customStringLocalizer.GetString(Translations.SkarbonkaOtwarta), true);
                 }

@@ -70,11 +70,13 @@ namespace NortaNor.Core.Localization
 
             try
             {
+                bool allLanguagesFetched = true;
                 foreach (var trl in LanguagesTranslationsStore.Languages)
                 {
                     // One request per known language, filtered by its symbol; this depends on the
                     // languages having been loaded earlier.
                     List<TranslatedText> records = await getRemoteRecords<TranslatedText>(lastTimeStampTranslationsTexts, lastTimeStamp, "GetTranslatedTexts", new Dictionary<string, string> { { "languageSymbol", trl.Value.Symbol } });
+                    allLanguagesFetched &= records != null;
                     if (records != null && records.Count > 0)
                     {
                         LanguagesTranslationsStore.SetLanguageTranslations(trl.Value, records.Select(x => (ITranslatedText)x).ToList());
@@ -83,9 +85,10 @@ namespace NortaNor.Core.Localization
                         _translationsLiteDBOps.CreateMany(LanguagesTranslationsStore.LanguageTranslations.Values.ToList());
                     }
                 }
-                // The timestamp moves even if a language's fetch returned null, so the texts it
-                // missed in this range are not asked for again.
-                lastTimeStampTranslationsTexts = lastTimeStamp;
+                // The timestamp moves only when every language's fetch answered, so the texts a
+                // failed fetch missed in this range are asked for again next time.
+                if (allLanguagesFetched)
+                    lastTimeStampTranslationsTexts = lastTimeStamp;
             }
             catch (Exception ex)
             {

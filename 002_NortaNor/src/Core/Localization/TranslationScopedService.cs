@@ -76,11 +76,12 @@ namespace NortaNor.Core.Localization
         {
             var thisCulture = MauiProgram.GetProgramCulture();
 
-            // Matched on the full culture name (e.g. "pl-PL"), while SetCulture uses the
-            // two-letter lowercase name, so this lookup can miss keys stored as "pl".
-            if (LanguagesTranslationsStore.LanguageTranslations.ContainsKey(thisCulture.Name) )
+            // Matched on the two-letter lowercase name (e.g. "pl" for "pl-PL"), the key the store
+            // and SetCulture use.
+            string shortCultureName = thisCulture.TwoLetterISOLanguageName.ToLower();
+            if (LanguagesTranslationsStore.LanguageTranslations.ContainsKey(shortCultureName) )
             {
-                Culture = LanguagesTranslationsStore.LanguageTranslations[thisCulture.Name];
+                Culture = LanguagesTranslationsStore.LanguageTranslations[shortCultureName];
             }
             else
             {

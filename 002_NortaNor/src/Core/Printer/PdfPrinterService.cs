@@ -283,11 +283,11 @@ namespace NortaNor.Core.Printer
             _pageXprintedResult ??= new();
             if (_pageXprintedResult.ContainsKey(pageIndex))
             {
-                _pageXprintedResult.Add(pageIndex, reesult);
+                _pageXprintedResult[pageIndex] = reesult;
             }
             else
             {
-                _pageXprintedResult.Add(pageIndex, true);
+                _pageXprintedResult.Add(pageIndex, reesult);
             }
         }
 
@@ -387,7 +387,11 @@ namespace NortaNor.Core.Printer
             finally
             {
                 printLock.Release();
-                _textPrintLocks.TryRemove(idempotencyKey, out _);
+                // The lock of a failed print stays, so the requests still waiting for it and any
+                // later one with the same key go one at a time; once printed, the key is answered
+                // from _completedTextPrints.
+                if (_completedTextPrints.ContainsKey(idempotencyKey))
+                    _textPrintLocks.TryRemove(idempotencyKey, out _);
             }
 
             return CreateTextPrintResponse(message, command, result, error);
