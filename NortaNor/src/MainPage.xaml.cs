@@ -65,7 +65,7 @@ namespace NortaNor
         {
             var tcs = new TaskCompletionSource<bool>();
 
-            var cancelButton = new Button { Text = _customStringLocalizer.GetString((ApplicationCommon.Translations.Translations)354) };
+            var cancelButton = new Button { Text = _customStringLocalizer.GetString(Translations._354_Anuluj) };
             var okButton = new Button { Text = "OK" };
 
             Label countdownLabel = null;
@@ -171,7 +171,7 @@ namespace NortaNor
                         break;
 
                     // Text 2649 is formatted with the remaining seconds.
-                    await MainThread.InvokeOnMainThreadAsync(() => countdownLabel.Text = _customStringLocalizer.GetString((ApplicationCommon.Translations.Translations)2649, i));
+                    await MainThread.InvokeOnMainThreadAsync(() => countdownLabel.Text = _customStringLocalizer.GetString(Translations._2649_Zmiana_zostanie_zatwierdzona_za_X_sekund, i));
                     await Task.Delay(1000);
                 }
 
