@@ -4,7 +4,7 @@ namespace RabbitMQCommunication.Commands
 {
     public class PrintPdfCommand : BaseDTO, ICommandObjectDecorator
     {
-        public PrintPdfCommand(string data, int commandId = 0, bool isBase64Encoded = false!, int? paperWidthMillimeters = null, string idempotencyKey = null) : base(data)
+        public PrintPdfCommand(string data, int commandId = 0, bool isBase64Encoded = false, int? paperWidthMillimeters = null, string idempotencyKey = null) : base(data)
         {
             if (commandId == 0)
                 commandId = System.Random.Shared.Next();

@@ -54,7 +54,7 @@ namespace NortaNor.Core.CardReader
                 {
                     var now = DateTime.Now;
                     while (!_isSuccess.HasValue && string.IsNullOrEmpty(_data)
-                        && DateTime.Now.Subtract(now).Ticks < TimeOutInSeconds * 1000 * 10000)
+                        && DateTime.Now.Subtract(now).Ticks < TimeOutInSeconds * TimeSpan.TicksPerSecond)
                     {
                         Thread.Sleep(100);
                     }
@@ -63,7 +63,7 @@ namespace NortaNor.Core.CardReader
             
                     if (!string.IsNullOrEmpty(_data) && _isSuccess.Value)
                     {
-                        _cardReaderLogger.Info("karta odczytana | Id : " + cardReadCommand.CommandId + " data : " + ((BaseDTO)cardReadCommand).Data);
+                        _cardReaderLogger.Info("karta odczytana | Id : " + cardReadCommand.CommandId + " data : " + cardReadCommand.Data);
                         CardReaderLoop.Instance._onOdebranoCzytnikRS -= Instance_OnReadedByCardReader;
 
                         return new RabbitMQMessage<ResultDTO>(clientToken, positionToken, RabbitMQCommandType.ReadCardResult, new ResultDTO(cardReadCommand.CommandId, _isSuccess.Value, _errorMessage, null, _data)).Serialize();

@@ -200,7 +200,7 @@ namespace NortaNor.Core.FiscalPrinter
             var fiscalPrinterLoop = FiscalPrinterLoop.Instance;
             if (fiscalPrinterLoop == null)
                 return;
-            ((CommonDeviceCommunication.DeviceCommunicationLoopBase)fiscalPrinterLoop)._Stop = true;
+            fiscalPrinterLoop._Stop = true;
         }
 
         /// <summary>
@@ -633,7 +633,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                     // The timeout is restarted after ExecuteCommand, so the time spent reading VAT
                     // rates does not count toward the 60 s.
-                    startTime = new DateTime(System.DateTime.Now.Ticks);
+                    startTime = DateTime.Now;
                     WaitForFiscalCommand(startTime, () => _isSuccess == false || _isSuccess == true);
 
                     Thread.Sleep(100);
@@ -750,7 +750,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                     await ExecuteCommand(rozkazDF);
 
-                    startTime = new DateTime(System.DateTime.Now.Ticks);
+                    startTime = DateTime.Now;
                     // Completes on failure, or on success once the printer has reported a number.
                     // A success without a number keeps waiting until the timeout.
                     WaitForFiscalCommand(startTime, () => _isSuccess == false || (_isSuccess == true && _invoicePrintNumber != 0));
@@ -921,7 +921,7 @@ namespace NortaNor.Core.FiscalPrinter
                                                                                                         rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                         rozkazDF.NumerWydrukuFaktury,
                                                                                                         rozkazDF.TransactionId,
-                                                                                                        0.ToString(),
+                                                                                                        "0",
                                                                                                         !_isSuccess.Value,
                                                                                                         _response)).Serialize();
             }
@@ -936,7 +936,7 @@ namespace NortaNor.Core.FiscalPrinter
                                                                                                         rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                                         rozkazDF.NumerWydrukuFaktury,
                                                                                                         rozkazDF.TransactionId,
-                                                                                                        0.ToString(),
+                                                                                                        "0",
                                                                                                         _isSuccess != true,
                                                                                                         _response)).Serialize();
             }
@@ -974,14 +974,14 @@ namespace NortaNor.Core.FiscalPrinter
                                                                                rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                rozkazDF.NumerWydrukuFaktury,
                                                                                rozkazDF.TransactionId,
-                                                                               0.ToString(),
+                                                                               "0",
                                                                                !_isSuccess.Value,
                                                                                this._response)).Serialize();
             }
             catch (Exception e)
             {
                 _logger.Error(e);
-                var result = new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber, rozkazDF.NumerWydrukuFaktury, rozkazDF.TransactionId, 0.ToString(), true, this._response);
+                var result = new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber, rozkazDF.NumerWydrukuFaktury, rozkazDF.TransactionId, "0", true, this._response);
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
@@ -1032,14 +1032,14 @@ namespace NortaNor.Core.FiscalPrinter
                                                                                rozkazDF.TransactionSystemFiscalDocumentNumber,
                                                                                rozkazDF.NumerWydrukuFaktury,
                                                                                rozkazDF.TransactionId,
-                                                                               0.ToString(),
+                                                                               "0",
                                                                                !_isSuccess.Value,
                                                                                this._response)).Serialize();
             }
             catch (Exception e)
             {
                 _logger.Error(e);
-                var result = new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber, rozkazDF.NumerWydrukuFaktury, rozkazDF.TransactionId, 0.ToString(), true, this._response);
+                var result = new FiscalPrinterResultDTO(rozkazDF.TransactionSystemFiscalDocumentNumber, rozkazDF.NumerWydrukuFaktury, rozkazDF.TransactionId, "0", true, this._response);
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<FiscalPrinterResultDTO>(_clientToken,
                                                                            _positionToken,
@@ -1076,7 +1076,7 @@ namespace NortaNor.Core.FiscalPrinter
                 // inversion is done here.
                 var result = new ResultDTO(openMoneyBoxCommand.CommandId,
                                                     _isSuccess,
-                                                    transactionId: ((RozkazDF)openMoneyBoxCommand).TransactionId.ToString(),
+                                                    transactionId: openMoneyBoxCommand.TransactionId.ToString(),
                                                     errorMessag: this._response);
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<ResultDTO>(_clientToken,
@@ -1090,7 +1090,7 @@ namespace NortaNor.Core.FiscalPrinter
 
                 var result = new ResultDTO(openMoneyBoxCommand.CommandId,
                                                     false,
-                                                    transactionId: ((RozkazDF)openMoneyBoxCommand).TransactionId.ToString(),
+                                                    transactionId: openMoneyBoxCommand.TransactionId.ToString(),
                                                     errorMessag: this._response);
 
                 return new RabbitMQCommunication.Common.RabbitMQMessage<ResultDTO>(_clientToken,
