@@ -102,7 +102,6 @@ public class CustomWebView : WebView
 
     private void CoreWebView2_NewWindowRequested(CoreWebView2 sender, CoreWebView2NewWindowRequestedEventArgs args)
     {
-        string src = args.Uri;
         Uri targetUri = new Uri(args.Uri);
         // File URIs are left to WebView2's default handling; all other URIs are passed to
         // subscribers.
@@ -111,7 +110,7 @@ public class CustomWebView : WebView
             args.Handled = false;
             return;
         }
-        this.OnNewWindowRequested(src);
+        this.OnNewWindowRequested(args.Uri);
         args.Handled = true;
     }
 

@@ -205,8 +205,7 @@ internal class BaseLiteDBOps
     {
         try
         {
-            string path = string.Empty;
-            path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IxtaTra");
+            string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IxtaTra");
 
             if (!System.IO.Directory.Exists(path))
             {
@@ -244,8 +243,7 @@ internal class BaseLiteDBOps
             {
                 var cols = db.GetCollection<T>();
                 cols.DeleteAll();
-                var done = db.Commit();
-                return done;
+                return db.Commit();
             }
         }
         catch (Exception ex)

@@ -28,8 +28,7 @@ namespace NortaNor.DB
         /// </summary>
         internal StoredPayment TryGetPaymant(string transactionId)
         {
-            var res = this.GetAll<StoredPayment>().Where(x => x.TransactionId == transactionId).FirstOrDefault();
-            return res;
+            return this.GetAll<StoredPayment>().Where(x => x.TransactionId == transactionId).FirstOrDefault();
          }
 
 
@@ -38,8 +37,7 @@ namespace NortaNor.DB
         /// </summary>
         internal StoredPayment TryGetLastPaymant()
         {
-            var res = this.GetAll<StoredPayment>().LastOrDefault();
-            return res;
+            return this.GetAll<StoredPayment>().LastOrDefault();
         }
 
         /// <summary>
@@ -47,8 +45,7 @@ namespace NortaNor.DB
         /// </summary>
         internal StoredPayment GetPaymant(string transactionId)
         {
-            var res = this.GetAll<StoredPayment>().Where(x => x.TransactionId == transactionId).First();
-            return res;
+            return this.GetAll<StoredPayment>().Where(x => x.TransactionId == transactionId).First();
         }
 
         internal bool IsReversePossible(string transactionId)

@@ -14,8 +14,7 @@ namespace RabbitMQCommunication.Commands
         {
             // The rows are copied into a list, so later changes to the caller's sequence are not
             // sent.
-            var rows = base64Rows?.ToList();
-            Base64Rows = rows ?? throw new ArgumentNullException(nameof(base64Rows));
+            Base64Rows = base64Rows?.ToList() ?? throw new ArgumentNullException(nameof(base64Rows));
             CommandId = commandId == 0 ? System.Random.Shared.Next() : commandId;
             CodePage = codePage;
             IdempotencyKey = idempotencyKey;

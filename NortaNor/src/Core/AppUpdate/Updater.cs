@@ -15,8 +15,7 @@ namespace NortaNor.Core.AppUpdate
         {
             get
             {
-                var fileName = "AppUpdate" + ".msix";
-                return Path.Combine(DirectoryPath, fileName);
+                return Path.Combine(DirectoryPath, "AppUpdate.msix");
             }
         }
 
