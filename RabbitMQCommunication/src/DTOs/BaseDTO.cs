@@ -17,9 +17,9 @@ namespace RabbitMQCommunication.DTOs
             Data = data;
         }
 
-        public BaseDTO(BaseDTO cardReaderDTO)
+        public BaseDTO(BaseDTO baseDTO)
         {
-            Data = cardReaderDTO.Data;
+            Data = baseDTO.Data;
         }
     }
 }

@@ -96,7 +96,7 @@ namespace NortaNor.Core.Configuration
             return GetStarterConfiguration()?.FiscalPrinterConnectionsSettings;
         }
 
-        internal CardReaderSettings GetReaderSettingsAsync()
+        internal CardReaderSettings GetReaderSettings()
         {
             return GetStarterConfiguration()?.CardReaderSettings;
         }

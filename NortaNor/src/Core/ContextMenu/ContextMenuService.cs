@@ -86,15 +86,15 @@ namespace NortaNor.Core.ContextMenu
                     },
                     };
 
-                    var blackColor = Colors.Black;
+                    var dateTextColor = Colors.Black;
 
                     // The theme is compared by its enum name. On the dark theme the date text
                     // switches to white so it stays readable on a dark background.
                     if (Application.Current!.RequestedTheme.ToString() == "Dark")
                     {
-                        blackColor = Colors.White;
+                        dateTextColor = Colors.White;
                     }
-                    var dateCell = new Label() { TextColor = blackColor, Padding = new(5, 0) };
+                    var dateCell = new Label() { TextColor = dateTextColor, Padding = new(5, 0) };
                     // This white is only a starting value, because the binding to the record's
                     // "Light" property below replaces the text colour.
                     var itemName = new Label() { TextColor = Colors.White };

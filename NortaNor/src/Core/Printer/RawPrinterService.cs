@@ -11,7 +11,7 @@ namespace NortaNor.Core.Printer
     internal static class RawPrinterService
     {
         private static readonly byte[] InitializePrinterCommand = { 0x1B, 0x40 };
-        private static readonly byte[] InitializePrinterCommand2 = { 0x1C, 0x2E };
+        private static readonly byte[] CancelKanjiCharacterModeCommand = { 0x1C, 0x2E };
         private static readonly byte[] SelectCp852CodeTableCommand = { 0x1B, 0x74, 0x12 };
         private static readonly byte[] FeedBeforeCutCommand = { 0x1B, 0x64, 0x03 };
         private static readonly byte[] FullCutCommand = { 0x1D, 0x56, 0x00 };
@@ -107,7 +107,7 @@ namespace NortaNor.Core.Printer
             // Order matters: reset the printer first, then choose the code table, so the reset
             // cannot undo the table selection.
             output.Write(InitializePrinterCommand);
-            output.Write(InitializePrinterCommand2);
+            output.Write(CancelKanjiCharacterModeCommand);
             output.Write(SelectCp852CodeTableCommand);
 
             foreach (var row in rows)
