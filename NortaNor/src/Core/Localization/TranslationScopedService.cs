@@ -30,14 +30,14 @@ namespace NortaNor.Core.Localization
         /// Returns true only when the requested two-letter language is stored. Otherwise it falls
         /// back to the first stored language, shows a notice and returns false.
         /// </summary>
-        public static bool SetCulture(CultureInfo cultureInfo, ITranslationScopedService _translationScopedService, ILogger _logger)
+        public static bool SetCulture(CultureInfo cultureInfo, ITranslationScopedService translationScopedService, ILogger logger)
         {
             try
             {
                 string shortCultureName = cultureInfo.TwoLetterISOLanguageName.ToLower();
                 if (LanguagesTranslationsStore.LanguageTranslations.ContainsKey(shortCultureName ))
                 {
-                    _translationScopedService.Culture = LanguagesTranslationsStore.LanguageTranslations[shortCultureName];
+                    translationScopedService.Culture = LanguagesTranslationsStore.LanguageTranslations[shortCultureName];
 
                     MauiProgram.ChangeProgramCulture(cultureInfo);
                 }
@@ -55,7 +55,7 @@ namespace NortaNor.Core.Localization
                         return false;
                     }
 
-                    _translationScopedService.Culture = LanguagesTranslationsStore.LanguageTranslations[ languageCode];
+                    translationScopedService.Culture = LanguagesTranslationsStore.LanguageTranslations[ languageCode];
 
                     MainPage.Messages.LanguageNotStored(Microsoft.Maui.Controls.Application.Current.MainPage);
                     MauiProgram.ChangeProgramCulture(CultureInfo.GetCultureInfo(languageCode));
@@ -66,7 +66,7 @@ namespace NortaNor.Core.Localization
                 }
             catch (Exception e)
             {
-                _logger.Error(e);
+                logger.Error(e);
                 return false;
             }
             return true;
